@@ -45,10 +45,11 @@ namespace ShipBuildingMod
 
         private void Awake()
         {
-            m_harmony = Harmony.CreateAndPatchAll(typeof(ShipBuildPlugin).Assembly, ModGUID);
+            m_harmony = new Harmony(ModGUID);
+            m_harmony.PatchAll(typeof(ShipBuildPlugin).Assembly);
 
             // Runs after the main patching so the optional gizmo patch uses the same Harmony
-            // instance and is removed with UnpatchSelf.
+            // instance and is removed with UnpatchAll.
             ComfyGizmoCompat.TryPatch(m_harmony);
 
             Logger.LogInfo($"{ModName} v{ModVersion} loaded successfully.");
@@ -63,7 +64,7 @@ namespace ShipBuildingMod
 
         private void OnDestroy()
         {
-            m_harmony?.UnpatchSelf();
+            m_harmony?.UnpatchAll(ModGUID);
         }
     }
 

@@ -174,7 +174,7 @@ namespace ShipBuildingMod
             {
                 return true;
             }
-            List<ZDO>[] portalMap = __instance.GetPortals();
+            Dictionary<ZoneSystem.SectorIndex, List<ZDO>> portalMap = __instance.GetPortals();
             // When the index helper does not handle the move, vanilla indexing runs instead.
             if (!PortalSectorIndex.Move(portalMap, zdo, zdo.GetSectorIndex()))
             {

@@ -1,0 +1,112 @@
+using System;
+using HarmonyLib;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace ShipBuildMod.Tests
+{
+    /// <summary>
+    /// Builds a game scene out of the stand-ins: the network singletons, prefabs, ships and a player.
+    /// The mod caches its prefab check per prefab name, so prefabs of another makeup get another name.
+    /// </summary>
+    internal sealed class World
+    {
+        internal readonly ZNet Net;
+        internal readonly ZNetScene Scene;
+        internal readonly Game Game;
+
+        internal World(bool server = false)
+        {
+            new ZDOMan();
+            GameObject main = new GameObject("_GameMain");
+            Net = main.AddComponent<ZNet>();
+            Net.m_isServer = server;
+            main.AddComponent<ZoneSystem>();
+            Scene = main.AddComponent<ZNetScene>();
+            Game = main.AddComponent<Game>();
+            main.AddComponent<EnvMan>();
+        }
+
+        internal GameObject Prefab(string name)
+        {
+            GameObject prefab = EngineHost.CreatePrefab(name);
+            Scene.m_prefabs.Add(prefab);
+            return prefab;
+        }
+
+        internal static BoxCollider AddBox(GameObject parent, string name, Vector3 center, Vector3 size, string layer)
+        {
+            GameObject child = new GameObject(name);
+            child.layer = LayerMask.NameToLayer(layer);
+            child.transform.SetParent(parent.transform, false);
+            BoxCollider box = child.AddComponent<BoxCollider>();
+            box.center = center;
+            box.size = size;
+            return box;
+        }
+
+        /// <summary>
+        /// A ship whose hull is a 4 x 1 x 10 box around its origin (deck top at y 0.5), with a float
+        /// collider of the same size.
+        /// </summary>
+        internal Ship SpawnShip(Vector3 position, Quaternion rotation, string name = "Karve")
+        {
+            GameObject prefab = Prefab(name);
+            prefab.layer = LayerMask.NameToLayer("vehicle");
+            prefab.AddComponent<ZNetView>();
+            prefab.AddComponent<Rigidbody>();
+            Ship ship = prefab.AddComponent<Ship>();
+            AddBox(prefab, "hull", Vector3.zero, new Vector3(4f, 1f, 10f), "vehicle");
+            ship.m_floatCollider = AddBox(prefab, "float", Vector3.zero, new Vector3(4f, 1f, 10f), "vehicle");
+            ship.m_floatCollider.isTrigger = true;
+            return Object.Instantiate(prefab, position, rotation).GetComponent<Ship>();
+        }
+
+        /// <summary>
+        /// A wooden piece prefab: a 1 x 0.2 x 1 box on the piece layer, resting on its origin.
+        /// </summary>
+        internal GameObject PiecePrefab(string name, Action<GameObject> makeup = null)
+        {
+            GameObject prefab = Prefab(name);
+            prefab.layer = LayerMask.NameToLayer("piece");
+            prefab.AddComponent<ZNetView>();
+            prefab.AddComponent<Piece>();
+            prefab.AddComponent<WearNTear>();
+            AddBox(prefab, "collider", new Vector3(0f, 0.1f, 0f), new Vector3(1f, 0.2f, 1f), "piece");
+            makeup?.Invoke(prefab);
+            return prefab;
+        }
+
+        /// <summary>
+        /// The local player at a point, with an eye 1.6 m up and the game camera there.
+        /// </summary>
+        internal Player SpawnPlayer(Vector3 position)
+        {
+            GameObject go = new GameObject("Player");
+            go.layer = LayerMask.NameToLayer("character");
+            go.transform.position = position;
+            Player player = go.AddComponent<Player>();
+            GameObject eye = new GameObject("eye");
+            eye.transform.SetParent(go.transform, false);
+            eye.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+            player.m_eye = eye.transform;
+            AccessTools.Method(typeof(Player), "SetLocalPlayer").Invoke(player, null);
+
+            GameObject camera = new GameObject("camera");
+            camera.tag = "MainCamera";
+            camera.AddComponent<Camera>();
+            camera.AddComponent<GameCamera>();
+            camera.transform.position = eye.transform.position;
+            return player;
+        }
+
+        /// <summary>
+        /// Turns the game camera from where it is towards a point.
+        /// </summary>
+        internal static void Aim(Vector3 at)
+        {
+            Transform camera = GameCamera.instance.transform;
+            camera.rotation = Quaternion.LookRotation(at - camera.position);
+        }
+    }
+}
