@@ -46,10 +46,10 @@ namespace ShipBuildMod.Tests
         }
 
         /// <summary>
-        /// A ship whose hull is a 4 x 1 x 10 box around its origin (deck top at y 0.5), with a float
-        /// collider of the same size.
+        /// A ship prefab whose hull is a 4 x 1 x 10 box around its origin (deck top at y 0.5), with a
+        /// float collider of the same size.
         /// </summary>
-        internal Ship SpawnShip(Vector3 position, Quaternion rotation, string name = "Karve")
+        internal GameObject ShipPrefab(string name = "Karve")
         {
             GameObject prefab = Prefab(name);
             prefab.layer = LayerMask.NameToLayer("vehicle");
@@ -59,7 +59,12 @@ namespace ShipBuildMod.Tests
             AddBox(prefab, "hull", Vector3.zero, new Vector3(4f, 1f, 10f), "vehicle");
             ship.m_floatCollider = AddBox(prefab, "float", Vector3.zero, new Vector3(4f, 1f, 10f), "vehicle");
             ship.m_floatCollider.isTrigger = true;
-            return Object.Instantiate(prefab, position, rotation).GetComponent<Ship>();
+            return prefab;
+        }
+
+        internal Ship SpawnShip(Vector3 position, Quaternion rotation, string name = "Karve")
+        {
+            return Object.Instantiate(ShipPrefab(name), position, rotation).GetComponent<Ship>();
         }
 
         /// <summary>
@@ -75,6 +80,39 @@ namespace ShipBuildMod.Tests
             AddBox(prefab, "collider", new Vector3(0f, 0.1f, 0f), new Vector3(1f, 0.2f, 1f), "piece");
             makeup?.Invoke(prefab);
             return prefab;
+        }
+
+        /// <summary>
+        /// A small box on the item layer with its own body: a loose item, or a player's grave with
+        /// its floater child.
+        /// </summary>
+        internal GameObject ItemPrefab(string name, bool tombStone = false)
+        {
+            GameObject prefab = Prefab(name);
+            prefab.layer = LayerMask.NameToLayer("item");
+            prefab.AddComponent<ZNetView>();
+            prefab.AddComponent<Rigidbody>();
+            AddBox(prefab, "collider", Vector3.zero, new Vector3(0.3f, 0.3f, 0.3f), "item");
+            if (!tombStone)
+            {
+                prefab.AddComponent<ItemDrop>();
+                return prefab;
+            }
+            TombStone stone = prefab.AddComponent<TombStone>();
+            stone.m_floater = new GameObject("floater");
+            stone.m_floater.transform.SetParent(prefab.transform, false);
+            return prefab;
+        }
+
+        /// <summary>
+        /// A ZDO of a registered prefab, as the network hands it to this peer; the scene creates its
+        /// object on the next frame.
+        /// </summary>
+        internal static ZDO NewZDO(string prefab, Vector3 position, Quaternion rotation)
+        {
+            ZDO zdo = ZDOMan.instance.CreateNewZDO(position, prefab.GetStableHashCode());
+            zdo.SetRotation(rotation);
+            return zdo;
         }
 
         /// <summary>
