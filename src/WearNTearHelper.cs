@@ -68,13 +68,13 @@ namespace ShipBuildingMod
         }
 
         /// <summary>
-        /// Only the owner may write the ZDO, so calls from other clients do nothing.
+        /// Only the owner may write the field and the ZDO, so calls from other clients do nothing.
         /// </summary>
         public static void SetSupport(WearNTear wnt, float support)
         {
             if (wnt == null) return;
             var nv = wnt.GetComponent<ZNetView>();
-            if (nv != null && nv.IsValid() && nv.IsOwner()) { nv.GetZDO().Set(ZDOVars.s_support, support); }
+            if (nv != null && nv.IsValid() && nv.IsOwner()) { if (SupportRef != null) SupportRef(wnt) = support; nv.GetZDO().Set(ZDOVars.s_support, support); }
         }
 
         public static void SetMaxSupport(WearNTear wnt) { if (wnt == null) return; SetSupport(wnt, GetMaxSupport(wnt)); }
