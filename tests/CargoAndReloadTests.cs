@@ -10,30 +10,6 @@ namespace ShipBuildMod.Tests
     {
         private World m_world;
 
-        /// <summary>
-        /// A piece ZDO that names a ship and its pose on it, as a save or another peer hands it over.
-        /// </summary>
-        private static ZDO PieceZDO(string prefab, string shipUUID, Vector3 localPos, Vector3 worldPos)
-        {
-            ZDO zdo = World.NewZDO(prefab, worldPos, Quaternion.identity);
-            zdo.Set(ShipBuildPlugin.HashShipParent, shipUUID);
-            zdo.Set(ShipBuildPlugin.HashLocalPos, localPos);
-            zdo.Set(ShipBuildPlugin.HashLocalRot, new Vector3(0f, 90f, 0f));
-            return zdo;
-        }
-
-        private static ZNetView Instance(ZDO zdo) => ZNetScene.instance.FindInstance(zdo);
-
-        /// <summary>
-        /// The ZDO's data arrives from another peer.
-        /// </summary>
-        private static void Arrive(ZDO zdo, ZDO sent)
-        {
-            ZPackage pkg = new ZPackage();
-            sent.Serialize(pkg);
-            zdo.Deserialize(new ZPackage(pkg.GetArray()));
-        }
-
         private Ship LoadedShip()
         {
             m_world = new World();
@@ -98,23 +74,23 @@ namespace ShipBuildMod.Tests
             m_world = new World();
             m_world.ShipPrefab();
             m_world.ItemPrefab("Wood");
-            ZDO early = PieceZDO("Wood", "ship-before", new Vector3(1f, 0.6f, 2f), new Vector3(9f, 0f, 9f));
+            ZDO early = World.ShipPieceZDO("Wood", "ship-before", new Vector3(1f, 0.6f, 2f), new Vector3(9f, 0f, 9f), new Vector3(0f, 90f, 0f));
             EngineHost.RunFrames(2, 0.02f);
-            ZNetView waiting = Instance(early);
+            ZNetView waiting = World.Instance(early);
             Assert.Null(waiting.transform.parent);
             Assert.True(waiting.GetComponent<Rigidbody>().isKinematic);
 
             ZDO shipZdo = World.NewZDO("Karve", new Vector3(20f, 0f, 0f), Quaternion.Euler(0f, 45f, 0f));
             shipZdo.Set(ShipBuildPlugin.HashShipUUID, "ship-before");
             EngineHost.RunFrame(0.02f);
-            Ship ship = Instance(shipZdo).GetComponent<Ship>();
+            Ship ship = World.Instance(shipZdo).GetComponent<Ship>();
             Assert.Same(ship.transform, waiting.transform.parent);
             AssertNear(new Vector3(1f, 0.6f, 2f), waiting.transform.localPosition);
             AssertNear(Quaternion.Euler(0f, 90f, 0f), waiting.transform.localRotation);
 
-            ZDO late = PieceZDO("Wood", "ship-before", new Vector3(-1f, 0.6f, 0f), new Vector3(9f, 0f, 9f));
+            ZDO late = World.ShipPieceZDO("Wood", "ship-before", new Vector3(-1f, 0.6f, 0f), new Vector3(9f, 0f, 9f), new Vector3(0f, 90f, 0f));
             EngineHost.RunFrames(2, 0.02f);
-            Assert.Same(ship.transform, Instance(late).transform.parent);
+            Assert.Same(ship.transform, World.Instance(late).transform.parent);
         }
 
         /// <summary>
@@ -128,26 +104,26 @@ namespace ShipBuildMod.Tests
             string uuid = ship.GetComponent<ShipPiecesContainer>().ShipUUID;
             m_world.ItemPrefab("Player_tombstone", true);
             m_world.ItemPrefab("Wood");
-            ZDO grave = PieceZDO("Player_tombstone", uuid, new Vector3(0f, 0.6f, -2f), Vector3.zero);
-            ZDO crate = PieceZDO("Wood", uuid, new Vector3(0f, 0.6f, 2f), Vector3.zero);
+            ZDO grave = World.ShipPieceZDO("Player_tombstone", uuid, new Vector3(0f, 0.6f, -2f), Vector3.zero);
+            ZDO crate = World.ShipPieceZDO("Wood", uuid, new Vector3(0f, 0.6f, 2f), Vector3.zero);
             EngineHost.RunFrames(2, 0.02f);
-            ZNetView stone = Instance(grave);
+            ZNetView stone = World.Instance(grave);
             Assert.Same(ship.transform, stone.transform.parent);
 
             ZDO cleared = new ZDO(grave.m_uid, Vector3.zero);
-            Arrive(cleared, grave);
+            World.Arrive(cleared, grave);
             cleared.Set(ShipBuildPlugin.HashShipParent, "");
             cleared.SetPosition(new Vector3(5f, 1f, 5f));
-            Arrive(grave, cleared);
+            World.Arrive(grave, cleared);
             Assert.Null(stone.transform.parent);
             Assert.Null(stone.GetComponent<ShipPieceTag>());
             AssertNear(new Vector3(5f, 1f, 5f), stone.transform.position);
             Assert.False(stone.GetComponent<Rigidbody>().isKinematic);
 
-            Vector3 crateAt = Instance(crate).transform.position;
+            Vector3 crateAt = World.Instance(crate).transform.position;
             ship.GetComponent<ZNetView>().ResetZDO();
-            Assert.Null(Instance(crate).transform.parent);
-            AssertNear(crateAt, Instance(crate).transform.position);
+            Assert.Null(World.Instance(crate).transform.parent);
+            AssertNear(crateAt, World.Instance(crate).transform.position);
             Assert.True(PieceAttachmentQueue.HasPending(uuid));
         }
 
@@ -161,8 +137,8 @@ namespace ShipBuildMod.Tests
             Ship ship = LoadedShip();
             string uuid = ship.GetComponent<ShipPiecesContainer>().ShipUUID;
             m_world.PiecePrefab("wood_floor");
-            ZDO mine = PieceZDO("wood_floor", uuid, new Vector3(0f, 0.5f, 1f), Vector3.zero);
-            ZDO theirs = PieceZDO("wood_floor", uuid, new Vector3(0f, 0.5f, -1f), Vector3.zero);
+            ZDO mine = World.ShipPieceZDO("wood_floor", uuid, new Vector3(0f, 0.5f, 1f), Vector3.zero);
+            ZDO theirs = World.ShipPieceZDO("wood_floor", uuid, new Vector3(0f, 0.5f, -1f), Vector3.zero);
             EngineHost.RunFrames(2, 0.02f);
             Assert.Contains(mine.m_uid, ShipPieceZdoIndex.GetPieces(uuid));
 
@@ -171,13 +147,13 @@ namespace ShipBuildMod.Tests
             ZDOMan.instance.HandleDestroyedZDO(theirs.m_uid);
             Assert.Null(ShipPieceZdoIndex.GetPieces(uuid));
 
-            ZDO floor = PieceZDO("wood_floor", uuid, new Vector3(0f, 0.5f, 3f), Vector3.zero);
+            ZDO floor = World.ShipPieceZDO("wood_floor", uuid, new Vector3(0f, 0.5f, 3f), Vector3.zero);
             EngineHost.RunFrame(0.02f);
-            ZNetView lost = Instance(floor);
+            ZNetView lost = World.Instance(floor);
             Object.Destroy(lost.gameObject);
             EngineHost.RunFrame(0.02f);
-            Assert.NotNull(Instance(floor));
-            Assert.NotSame(lost, Instance(floor));
+            Assert.NotNull(World.Instance(floor));
+            Assert.NotSame(lost, World.Instance(floor));
         }
 
         /// <summary>
@@ -193,11 +169,11 @@ namespace ShipBuildMod.Tests
             m_world.PiecePrefab("wood_floor");
             Vector3 far = ship.transform.TransformPoint(new Vector3(0f, 0.5f, 3f));
             Vector3 near = ship.transform.TransformPoint(new Vector3(0f, 0.5f, -3f));
-            ZDO drifted = PieceZDO("wood_floor", uuid, new Vector3(0f, 0.5f, 3f), far + new Vector3(3f, 0f, 0f));
-            ZDO close = PieceZDO("wood_floor", uuid, new Vector3(0f, 0.5f, -3f), near + new Vector3(1.5f, 0f, 0f));
+            ZDO drifted = World.ShipPieceZDO("wood_floor", uuid, new Vector3(0f, 0.5f, 3f), far + new Vector3(3f, 0f, 0f));
+            ZDO close = World.ShipPieceZDO("wood_floor", uuid, new Vector3(0f, 0.5f, -3f), near + new Vector3(1.5f, 0f, 0f));
             drifted.SetOwner(77L);
-            Arrive(drifted, drifted);
-            Arrive(close, close);
+            World.Arrive(drifted, drifted);
+            World.Arrive(close, close);
             EngineHost.RunFrame(0.02f);
 
             AssertNear(far, drifted.GetPosition());
@@ -213,12 +189,12 @@ namespace ShipBuildMod.Tests
         {
             m_world = new World(server: true);
             m_world.Prefab("Boar").AddComponent<ZNetView>();
-            ZDO onServer = PieceZDO("Boar", "some-ship", Vector3.zero, Vector3.zero);
+            ZDO onServer = World.ShipPieceZDO("Boar", "some-ship", Vector3.zero, Vector3.zero);
             EngineHost.RunFrame(0.02f);
             Assert.Equal("", onServer.GetString(ShipBuildPlugin.HashShipParent, ""));
 
             m_world.Net.m_isServer = false;
-            ZDO onClient = PieceZDO("Boar", "some-ship", Vector3.zero, Vector3.zero);
+            ZDO onClient = World.ShipPieceZDO("Boar", "some-ship", Vector3.zero, Vector3.zero);
             EngineHost.RunFrame(0.02f);
             Assert.Equal("some-ship", onClient.GetString(ShipBuildPlugin.HashShipParent, ""));
         }

@@ -1,5 +1,6 @@
 using System;
 using HarmonyLib;
+using ShipBuildingMod;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
@@ -46,8 +47,8 @@ namespace ShipBuildMod.Tests
         }
 
         /// <summary>
-        /// A ship prefab whose hull is a 4 x 1 x 10 box around its origin (deck top at y 0.5), with a
-        /// float collider of the same size.
+        /// A ship prefab whose hull is a wearing 4 x 1 x 10 box around its origin (deck top at y 0.5),
+        /// with a float collider of the same size.
         /// </summary>
         internal GameObject ShipPrefab(string name = "Karve")
         {
@@ -55,6 +56,7 @@ namespace ShipBuildMod.Tests
             prefab.layer = LayerMask.NameToLayer("vehicle");
             prefab.AddComponent<ZNetView>();
             prefab.AddComponent<Rigidbody>();
+            prefab.AddComponent<WearNTear>();
             Ship ship = prefab.AddComponent<Ship>();
             AddBox(prefab, "hull", Vector3.zero, new Vector3(4f, 1f, 10f), "vehicle");
             ship.m_floatCollider = AddBox(prefab, "float", Vector3.zero, new Vector3(4f, 1f, 10f), "vehicle");
@@ -113,6 +115,39 @@ namespace ShipBuildMod.Tests
             ZDO zdo = ZDOMan.instance.CreateNewZDO(position, prefab.GetStableHashCode());
             zdo.SetRotation(rotation);
             return zdo;
+        }
+
+        /// <summary>
+        /// A ZDO that names a ship and its pose on it, as a save or another peer hands it over.
+        /// </summary>
+        internal static ZDO ShipPieceZDO(string prefab, string shipUUID, Vector3 localPos, Vector3 worldPos, Vector3 localEuler = default)
+        {
+            ZDO zdo = NewZDO(prefab, worldPos, Quaternion.identity);
+            zdo.Set(ShipBuildPlugin.HashShipParent, shipUUID);
+            zdo.Set(ShipBuildPlugin.HashLocalPos, localPos);
+            zdo.Set(ShipBuildPlugin.HashLocalRot, localEuler);
+            return zdo;
+        }
+
+        /// <summary>
+        /// The data of one ZDO arrives from another peer into another.
+        /// </summary>
+        internal static void Arrive(ZDO zdo, ZDO sent)
+        {
+            ZPackage pkg = new ZPackage();
+            sent.Serialize(pkg);
+            zdo.Deserialize(new ZPackage(pkg.GetArray()));
+        }
+
+        internal static ZNetView Instance(ZDO zdo) => ZNetScene.instance.FindInstance(zdo);
+
+        /// <summary>
+        /// The player claims the bed and sleeps in it.
+        /// </summary>
+        internal static void Sleep(Bed bed, Player player)
+        {
+            bed.Interact(player, false, false);
+            bed.Interact(player, false, false);
         }
 
         /// <summary>

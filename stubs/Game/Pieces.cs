@@ -186,10 +186,13 @@ public class WearNTear : MonoBehaviour
         UpdateWear(Time.time);
     }
 
+    /// <summary>
+    /// The owner's support update; the ZDO is taken as present.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateWear(float time)
     {
-        if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner())
+        if (m_nview.GetZDO().IsOwner())
         {
             UpdateSupport();
         }
