@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: Time, SystemInfo, Debug, Application, and the host-side driver EngineHost.
+// Stand-in for the Unity engine: Time, SystemInfo, Debug, and the host-side driver EngineHost.
 using System;
 using UnityEngine.Rendering;
 
@@ -42,7 +42,7 @@ namespace UnityEngine
 
         /// <summary>
         /// Destroys every scene root not marked DontDestroyOnLoad (with OnDisable/OnDestroy, as Destroy does) and forgets
-        /// prefab assets. Time, SystemInfo and Physics.queriesHitTriggers are left as they are.
+        /// prefab assets. Time and SystemInfo are left as they are.
         /// </summary>
         public static void ResetScene()
         {
@@ -104,32 +104,19 @@ namespace UnityEngine
     public static class Time
     {
         internal static double s_time;
-        private static double s_unscaledTime;
         private static double s_realtime;
 
         public static float time => (float)s_time;
-        public static double timeAsDouble => s_time;
-        public static float fixedTime => (float)s_time;
         public static float deltaTime { get; private set; } = 0.02f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float unscaledTime => (float)s_unscaledTime;
-        public static float unscaledDeltaTime { get; private set; } = 0.02f;
+        public static float fixedDeltaTime { get; private set; } = 0.02f;
         public static float realtimeSinceStartup => (float)s_realtime;
-        public static double realtimeSinceStartupAsDouble => s_realtime;
-        public static int frameCount { get; private set; }
-
-        /// <summary>Stored only; frame steps are not scaled.</summary>
-        public static float timeScale { get; set; } = 1f;
 
         internal static void Advance(float dt)
         {
             s_time += dt;
-            s_unscaledTime += dt;
             s_realtime += dt;
             deltaTime = dt;
-            unscaledDeltaTime = dt;
             fixedDeltaTime = dt;
-            frameCount++;
         }
     }
 
@@ -139,55 +126,25 @@ namespace UnityEngine
         public static GraphicsDeviceType graphicsDeviceType { get; set; } = GraphicsDeviceType.Direct3D11;
     }
 
-    /// <summary>Kind of a log message.</summary>
-    public enum LogType
-    {
-        Error,
-        Assert,
-        Warning,
-        Log,
-        Exception,
-    }
-
-    /// <summary>Application-level hooks: <see cref="logMessageReceived"/> sees every Debug message.</summary>
-    public static class Application
-    {
-        public delegate void LogCallback(string condition, string stackTrace, LogType type);
-
-        public static event LogCallback logMessageReceived;
-
-        public static bool isPlaying => true;
-
-        internal static void RaiseLog(string condition, string stackTrace, LogType type)
-        {
-            logMessageReceived?.Invoke(condition, stackTrace, type);
-        }
-    }
-
-    /// <summary>Logging to the console, one line per message with a "[Log] ", "[Warning] ", "[Error] " or "[Exception] " prefix.</summary>
+    /// <summary>Logging to the console, one line per message with a "[Warning] ", "[Error] " or "[Exception] " prefix.</summary>
     public static class Debug
     {
-        public static void Log(object message) => Write(LogType.Log, "[Log] ", message?.ToString() ?? "Null", "");
-        public static void Log(object message, Object context) => Log(message);
-        public static void LogWarning(object message) => Write(LogType.Warning, "[Warning] ", message?.ToString() ?? "Null", "");
-        public static void LogWarning(object message, Object context) => LogWarning(message);
-        public static void LogError(object message) => Write(LogType.Error, "[Error] ", message?.ToString() ?? "Null", "");
-        public static void LogError(object message, Object context) => LogError(message);
+        public static void LogWarning(object message) => Write("[Warning] ", message?.ToString() ?? "Null");
+        public static void LogError(object message) => Write("[Error] ", message?.ToString() ?? "Null");
 
         public static void LogException(Exception exception)
         {
             string text = exception.GetType().FullName + ": " + exception.Message;
             string stack = exception.StackTrace ?? "";
             string firstFrame = stack.Split('\n')[0].Trim();
-            Write(LogType.Exception, "[Exception] ", firstFrame.Length > 0 ? text + " | " + firstFrame : text, stack);
+            Write("[Exception] ", firstFrame.Length > 0 ? text + " | " + firstFrame : text);
         }
 
         public static void LogException(Exception exception, Object context) => LogException(exception);
 
-        private static void Write(LogType type, string prefix, string text, string stackTrace)
+        private static void Write(string prefix, string text)
         {
             Console.WriteLine(prefix + text.Replace("\r", "").Replace("\n", " | "));
-            Application.RaiseLog(text, stackTrace, type);
         }
     }
 }

@@ -56,13 +56,13 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Components of type T (or GameObjects) on live, non-asset objects, in creation order.</summary>
-        internal static List<T> FindAll<T>(bool includeInactive) where T : Object
+        /// <summary>Components of type T (or GameObjects) on live, active, non-asset objects, in creation order.</summary>
+        internal static List<T> FindAll<T>() where T : Object
         {
             List<T> result = new List<T>();
             foreach (GameObject go in s_objects)
             {
-                if (go.m_destroyed || go.m_destroying || go.IsDormant || (!includeInactive && !go.activeInHierarchy))
+                if (go.m_destroyed || go.m_destroying || go.IsDormant || !go.activeInHierarchy)
                 {
                     continue;
                 }
@@ -353,25 +353,20 @@ namespace UnityEngine
     /// <summary>Instantiate: clones a hierarchy, copies state and fields with references remapped, then wakes the clone.</summary>
     internal static class Cloner
     {
-        /// <summary>Where the clone root goes: the original's world pose, a given world pose, or the original's local values under the parent.</summary>
+        /// <summary>Where the clone root goes: the original's world pose or a given world pose.</summary>
         internal enum Placement
         {
             Original,
             World,
-            Local,
         }
 
         private static readonly Dictionary<Type, FieldInfo[]> s_fields = new Dictionary<Type, FieldInfo[]>();
 
-        internal static Object Clone(Object original, Transform parent, Placement placement, Vector3 position, Quaternion rotation)
+        internal static Object Clone(Object original, Placement placement, Vector3 position, Quaternion rotation)
         {
             if (original == null)
             {
                 throw new ArgumentException("The Object you want to instantiate is null.");
-            }
-            if (parent == null)
-            {
-                parent = null;
             }
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
             if (source == null)
@@ -397,11 +392,6 @@ namespace UnityEngine
 
             Transform rootTransform = root.transform;
             Transform sourceTransform = source.transform;
-            if (parent != null)
-            {
-                rootTransform.m_parent = parent;
-                parent.m_children.Add(rootTransform);
-            }
             if (placement == Placement.Original)
             {
                 rootTransform.position = sourceTransform.position;
@@ -456,7 +446,7 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Copies the script's public and [SerializeField] instance fields (not readonly, not [NonSerialized], not delegates),
+        /// Copies the script's public instance fields (not readonly, not [NonSerialized], not delegates),
         /// declared below MonoBehaviour. Objects inside the clone are remapped; arrays and List&lt;T&gt; become new collections.
         /// </summary>
         private static void CopyFields(Component from, Component to, Dictionary<Object, Object> map)
@@ -484,7 +474,7 @@ namespace UnityEngine
                         {
                             continue;
                         }
-                        if (field.IsPublic || field.IsDefined(typeof(SerializeField), false))
+                        if (field.IsPublic)
                         {
                             list.Add(field);
                         }
@@ -563,11 +553,6 @@ namespace UnityEngine
         internal static void Cancel(MonoBehaviour target, string method)
         {
             s_entries.RemoveAll(e => ReferenceEquals(e.target, target) && (method == null || e.method == method));
-        }
-
-        internal static bool IsInvoking(MonoBehaviour target, string method)
-        {
-            return s_entries.Exists(e => ReferenceEquals(e.target, target) && (method == null || e.method == method));
         }
 
         /// <summary>

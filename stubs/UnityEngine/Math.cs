@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: math types (Mathf, Vector2, Vector3, Quaternion, Bounds, Ray, RaycastHit, Color).
+// Stand-in for the Unity engine: math types (Mathf, Vector2, Vector3, Quaternion, Bounds, Ray, RaycastHit).
 using System;
 using System.Globalization;
 
@@ -7,208 +7,24 @@ namespace UnityEngine
     /// <summary>Float math helpers with the engine's names and conventions.</summary>
     public static class Mathf
     {
-        public const float PI = 3.14159265358979f;
-        public const float Deg2Rad = PI / 180f;
-        public const float Rad2Deg = 180f / PI;
-        public const float Epsilon = float.Epsilon;
         public const float Infinity = float.PositiveInfinity;
-        public const float NegativeInfinity = float.NegativeInfinity;
 
         public static float Abs(float f) => Math.Abs(f);
-        public static int Abs(int value) => Math.Abs(value);
-
         public static float Max(float a, float b) => a > b ? a : b;
-        public static int Max(int a, int b) => a > b ? a : b;
-
-        public static float Max(params float[] values)
-        {
-            if (values.Length == 0)
-            {
-                return 0f;
-            }
-            float result = values[0];
-            for (int i = 1; i < values.Length; i++)
-            {
-                if (values[i] > result)
-                {
-                    result = values[i];
-                }
-            }
-            return result;
-        }
-
-        public static int Max(params int[] values)
-        {
-            if (values.Length == 0)
-            {
-                return 0;
-            }
-            int result = values[0];
-            for (int i = 1; i < values.Length; i++)
-            {
-                if (values[i] > result)
-                {
-                    result = values[i];
-                }
-            }
-            return result;
-        }
-
-        public static float Min(float a, float b) => a < b ? a : b;
-        public static int Min(int a, int b) => a < b ? a : b;
-
-        public static float Min(params float[] values)
-        {
-            if (values.Length == 0)
-            {
-                return 0f;
-            }
-            float result = values[0];
-            for (int i = 1; i < values.Length; i++)
-            {
-                if (values[i] < result)
-                {
-                    result = values[i];
-                }
-            }
-            return result;
-        }
-
-        public static int Min(params int[] values)
-        {
-            if (values.Length == 0)
-            {
-                return 0;
-            }
-            int result = values[0];
-            for (int i = 1; i < values.Length; i++)
-            {
-                if (values[i] < result)
-                {
-                    result = values[i];
-                }
-            }
-            return result;
-        }
-
         public static float Clamp(float value, float min, float max) => value < min ? min : (value > max ? max : value);
         public static int Clamp(int value, int min, int max) => value < min ? min : (value > max ? max : value);
         public static float Clamp01(float value) => Clamp(value, 0f, 1f);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-        public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
-
-        public static float MoveTowards(float current, float target, float maxDelta)
-        {
-            return Math.Abs(target - current) <= maxDelta ? target : current + Math.Sign(target - current) * maxDelta;
-        }
-
-        public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
-
-        /// <summary>Shortest signed difference between two angles in degrees.</summary>
-        public static float DeltaAngle(float current, float target)
-        {
-            float delta = Repeat(target - current, 360f);
-            return delta > 180f ? delta - 360f : delta;
-        }
-
-        public static float Sign(float f) => f >= 0f ? 1f : -1f;
-        public static float Sqrt(float f) => (float)Math.Sqrt(f);
-        public static float Pow(float f, float p) => (float)Math.Pow(f, p);
-        public static float Sin(float f) => (float)Math.Sin(f);
-        public static float Cos(float f) => (float)Math.Cos(f);
-        public static float Tan(float f) => (float)Math.Tan(f);
-        public static float Asin(float f) => (float)Math.Asin(f);
-        public static float Acos(float f) => (float)Math.Acos(f);
-        public static float Atan(float f) => (float)Math.Atan(f);
-        public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
-        public static float Floor(float f) => (float)Math.Floor(f);
-        public static float Ceil(float f) => (float)Math.Ceiling(f);
-        public static float Round(float f) => (float)Math.Round(f);
         public static int FloorToInt(float f) => (int)Math.Floor(f);
-        public static int CeilToInt(float f) => (int)Math.Ceiling(f);
-        public static int RoundToInt(float f) => (int)Math.Round(f);
-
-        /// <summary>True when the two values differ by less than a relative 1e-6 (or a few float epsilons).</summary>
-        public static bool Approximately(float a, float b)
-        {
-            return Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
-        }
     }
 
     /// <summary>A 2D vector.</summary>
-    public struct Vector2 : IEquatable<Vector2>
+    public struct Vector2
     {
         public float x;
         public float y;
 
-        public Vector2(float x, float y)
-        {
-            this.x = x;
-            this.y = y;
-        }
-
-        public float this[int index]
-        {
-            get
-            {
-                switch (index)
-                {
-                    case 0: return x;
-                    case 1: return y;
-                    default: throw new IndexOutOfRangeException("Invalid Vector2 index.");
-                }
-            }
-            set
-            {
-                switch (index)
-                {
-                    case 0: x = value; break;
-                    case 1: y = value; break;
-                    default: throw new IndexOutOfRangeException("Invalid Vector2 index.");
-                }
-            }
-        }
-
-        public static Vector2 zero => new Vector2(0f, 0f);
-        public static Vector2 one => new Vector2(1f, 1f);
-        public static Vector2 up => new Vector2(0f, 1f);
-        public static Vector2 right => new Vector2(1f, 0f);
-
-        public float magnitude => (float)Math.Sqrt(x * x + y * y);
         public float sqrMagnitude => x * x + y * y;
-
-        public Vector2 normalized
-        {
-            get
-            {
-                float m = magnitude;
-                return m > 1e-5f ? this / m : zero;
-            }
-        }
-
-        public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-        public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
-
-        public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
-        public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
-        public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-        public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
-        public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
-        public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 9.99999944e-11f;
-        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-        public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
-        public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
-
-        public bool Equals(Vector2 other) => x == other.x && y == other.y;
-        public override bool Equals(object other) => other is Vector2 v && Equals(v);
-        public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
-
-        public override string ToString()
-        {
-            return "(" + x.ToString("F2", CultureInfo.InvariantCulture) + ", " + y.ToString("F2", CultureInfo.InvariantCulture) + ")";
-        }
     }
 
     /// <summary>A 3D vector. <c>==</c> compares approximately (squared distance below 1e-10), as the engine does.</summary>
@@ -223,13 +39,6 @@ namespace UnityEngine
             this.x = x;
             this.y = y;
             this.z = z;
-        }
-
-        public Vector3(float x, float y)
-        {
-            this.x = x;
-            this.y = y;
-            z = 0f;
         }
 
         public float this[int index]
@@ -261,9 +70,7 @@ namespace UnityEngine
         public static Vector3 up => new Vector3(0f, 1f, 0f);
         public static Vector3 down => new Vector3(0f, -1f, 0f);
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
-        public static Vector3 back => new Vector3(0f, 0f, -1f);
         public static Vector3 right => new Vector3(1f, 0f, 0f);
-        public static Vector3 left => new Vector3(-1f, 0f, 0f);
 
         public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
         public float sqrMagnitude => x * x + y * y + z * z;
@@ -272,13 +79,6 @@ namespace UnityEngine
         public void Normalize()
         {
             this = Normalize(this);
-        }
-
-        public void Set(float newX, float newY, float newZ)
-        {
-            x = newX;
-            y = newY;
-            z = newZ;
         }
 
         public static Vector3 Normalize(Vector3 value)
@@ -295,50 +95,14 @@ namespace UnityEngine
             return new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         }
 
-        public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
-        public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => a + (b - a) * t;
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
         public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
-
-        public static Vector3 Project(Vector3 vector, Vector3 onNormal)
-        {
-            float sqr = Dot(onNormal, onNormal);
-            return sqr < 1e-15f ? zero : onNormal * (Dot(vector, onNormal) / sqr);
-        }
-
-        public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal) => vector - Project(vector, planeNormal);
-
-        /// <summary>Unsigned angle in degrees between two vectors.</summary>
-        public static float Angle(Vector3 from, Vector3 to)
-        {
-            double denominator = Math.Sqrt((double)from.sqrMagnitude * to.sqrMagnitude);
-            if (denominator < 1e-15)
-            {
-                return 0f;
-            }
-            double dot = Math.Max(-1.0, Math.Min(1.0, Dot(from, to) / denominator));
-            return (float)(Math.Acos(dot) * 180.0 / Math.PI);
-        }
-
-        public static Vector3 ClampMagnitude(Vector3 vector, float maxLength)
-        {
-            float sqr = vector.sqrMagnitude;
-            return sqr > maxLength * maxLength ? vector * (maxLength / (float)Math.Sqrt(sqr)) : vector;
-        }
-
-        public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta)
-        {
-            Vector3 delta = target - current;
-            float distance = delta.magnitude;
-            return distance <= maxDistanceDelta || distance == 0f ? target : current + delta / distance * maxDistanceDelta;
-        }
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator *(float d, Vector3 a) => new Vector3(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
         public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 9.99999944e-11f;
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
@@ -346,12 +110,11 @@ namespace UnityEngine
         public bool Equals(Vector3 other) => x == other.x && y == other.y && z == other.z;
         public override bool Equals(object other) => other is Vector3 v && Equals(v);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2);
-        public override string ToString() => ToString("F2");
 
-        public string ToString(string format)
+        public override string ToString()
         {
-            return "(" + x.ToString(format, CultureInfo.InvariantCulture) + ", " + y.ToString(format, CultureInfo.InvariantCulture)
-                + ", " + z.ToString(format, CultureInfo.InvariantCulture) + ")";
+            return "(" + x.ToString("F2", CultureInfo.InvariantCulture) + ", " + y.ToString("F2", CultureInfo.InvariantCulture)
+                + ", " + z.ToString("F2", CultureInfo.InvariantCulture) + ")";
         }
     }
 
@@ -400,7 +163,6 @@ namespace UnityEngine
                 }
                 return new Vector3(WrapDegrees(ex), WrapDegrees(ey), WrapDegrees(ez));
             }
-            set => this = Euler(value);
         }
 
         public Quaternion normalized
@@ -410,19 +172,6 @@ namespace UnityEngine
                 float m = (float)Math.Sqrt(Dot(this, this));
                 return m < 1e-6f ? identity : new Quaternion(x / m, y / m, z / m, w / m);
             }
-        }
-
-        public void Normalize()
-        {
-            this = normalized;
-        }
-
-        public void Set(float newX, float newY, float newZ, float newW)
-        {
-            x = newX;
-            y = newY;
-            z = newZ;
-            w = newW;
         }
 
         public static Quaternion Euler(float x, float y, float z)
@@ -512,32 +261,6 @@ namespace UnityEngine
             return dot > 1f - 1e-6f ? 0f : (float)(Math.Acos(dot) * 2.0 * 180.0 / Math.PI);
         }
 
-        public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            double dot = Dot(a, b);
-            if (dot < 0)
-            {
-                b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-                dot = -dot;
-            }
-            double wa;
-            double wb;
-            if (dot > 0.9995)
-            {
-                wa = 1 - t;
-                wb = t;
-            }
-            else
-            {
-                double theta = Math.Acos(dot);
-                double sin = Math.Sin(theta);
-                wa = Math.Sin((1 - t) * theta) / sin;
-                wb = Math.Sin(t * theta) / sin;
-            }
-            return new Quaternion((float)(a.x * wa + b.x * wb), (float)(a.y * wa + b.y * wb), (float)(a.z * wa + b.z * wb), (float)(a.w * wa + b.w * wb)).normalized;
-        }
-
         public static Quaternion operator *(Quaternion a, Quaternion b)
         {
             return new Quaternion(
@@ -560,12 +283,6 @@ namespace UnityEngine
         public bool Equals(Quaternion other) => x == other.x && y == other.y && z == other.z && w == other.w;
         public override bool Equals(object other) => other is Quaternion q && Equals(q);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
-
-        public override string ToString()
-        {
-            return "(" + x.ToString("F5", CultureInfo.InvariantCulture) + ", " + y.ToString("F5", CultureInfo.InvariantCulture) + ", "
-                + z.ToString("F5", CultureInfo.InvariantCulture) + ", " + w.ToString("F5", CultureInfo.InvariantCulture) + ")";
-        }
 
         private void ToMatrix(out double m00, out double m01, out double m02, out double m10, out double m11, out double m12,
             out double m20, out double m21, out double m22)
@@ -640,7 +357,7 @@ namespace UnityEngine
     }
 
     /// <summary>An axis-aligned box given by center and extents (half the size).</summary>
-    public struct Bounds : IEquatable<Bounds>
+    public struct Bounds
     {
         private Vector3 m_center;
         private Vector3 m_extents;
@@ -651,35 +368,11 @@ namespace UnityEngine
             m_extents = size * 0.5f;
         }
 
-        public Vector3 center
-        {
-            get => m_center;
-            set => m_center = value;
-        }
-
-        public Vector3 size
-        {
-            get => m_extents * 2f;
-            set => m_extents = value * 0.5f;
-        }
-
-        public Vector3 extents
-        {
-            get => m_extents;
-            set => m_extents = value;
-        }
-
-        public Vector3 min
-        {
-            get => m_center - m_extents;
-            set => SetMinMax(value, max);
-        }
-
-        public Vector3 max
-        {
-            get => m_center + m_extents;
-            set => SetMinMax(min, value);
-        }
+        public Vector3 center => m_center;
+        public Vector3 size => m_extents * 2f;
+        public Vector3 extents => m_extents;
+        public Vector3 min => m_center - m_extents;
+        public Vector3 max => m_center + m_extents;
 
         public void SetMinMax(Vector3 min, Vector3 max)
         {
@@ -723,15 +416,6 @@ namespace UnityEngine
             Vector3 aMin = min, aMax = max;
             return new Vector3(Mathf.Clamp(point.x, aMin.x, aMax.x), Mathf.Clamp(point.y, aMin.y, aMax.y), Mathf.Clamp(point.z, aMin.z, aMax.z));
         }
-
-        public float SqrDistance(Vector3 point) => (ClosestPoint(point) - point).sqrMagnitude;
-
-        public static bool operator ==(Bounds a, Bounds b) => a.m_center == b.m_center && a.m_extents == b.m_extents;
-        public static bool operator !=(Bounds a, Bounds b) => !(a == b);
-        public bool Equals(Bounds other) => m_center.Equals(other.m_center) && m_extents.Equals(other.m_extents);
-        public override bool Equals(object other) => other is Bounds b && Equals(b);
-        public override int GetHashCode() => m_center.GetHashCode() ^ (m_extents.GetHashCode() << 2);
-        public override string ToString() => "Center: " + m_center + ", Extents: " + m_extents;
     }
 
     /// <summary>A half-line; the direction is always normalized.</summary>
@@ -746,20 +430,8 @@ namespace UnityEngine
             m_direction = direction.normalized;
         }
 
-        public Vector3 origin
-        {
-            get => m_origin;
-            set => m_origin = value;
-        }
-
-        public Vector3 direction
-        {
-            get => m_direction;
-            set => m_direction = value.normalized;
-        }
-
-        public Vector3 GetPoint(float distance) => m_origin + m_direction * distance;
-        public override string ToString() => "Origin: " + m_origin + ", Dir: " + m_direction;
+        public Vector3 origin => m_origin;
+        public Vector3 direction => m_direction;
     }
 
     /// <summary>What a ray query hit.</summary>
@@ -778,78 +450,9 @@ namespace UnityEngine
             m_distance = distance;
         }
 
-        public Vector3 point
-        {
-            get => m_point;
-            set => m_point = value;
-        }
-
-        public Vector3 normal
-        {
-            get => m_normal;
-            set => m_normal = value;
-        }
-
-        public float distance
-        {
-            get => m_distance;
-            set => m_distance = value;
-        }
-
+        public Vector3 point => m_point;
+        public Vector3 normal => m_normal;
+        public float distance => m_distance;
         public Collider collider => m_collider;
-        public Transform transform => m_collider != null ? m_collider.transform : null;
-        public Rigidbody rigidbody => m_collider != null ? m_collider.attachedRigidbody : null;
-    }
-
-    /// <summary>An RGBA color with float channels.</summary>
-    public struct Color : IEquatable<Color>
-    {
-        public float r;
-        public float g;
-        public float b;
-        public float a;
-
-        public Color(float r, float g, float b, float a)
-        {
-            this.r = r;
-            this.g = g;
-            this.b = b;
-            this.a = a;
-        }
-
-        public Color(float r, float g, float b) : this(r, g, b, 1f)
-        {
-        }
-
-        public static Color white => new Color(1f, 1f, 1f, 1f);
-        public static Color black => new Color(0f, 0f, 0f, 1f);
-        public static Color red => new Color(1f, 0f, 0f, 1f);
-        public static Color green => new Color(0f, 1f, 0f, 1f);
-        public static Color blue => new Color(0f, 0f, 1f, 1f);
-        public static Color yellow => new Color(1f, 0.92156863f, 0.015686275f, 1f);
-        public static Color cyan => new Color(0f, 1f, 1f, 1f);
-        public static Color magenta => new Color(1f, 0f, 1f, 1f);
-        public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
-        public static Color grey => gray;
-        public static Color clear => new Color(0f, 0f, 0f, 0f);
-
-        public static Color Lerp(Color a, Color b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
-        }
-
-        public static Color operator *(Color c, float d) => new Color(c.r * d, c.g * d, c.b * d, c.a * d);
-        public static bool operator ==(Color x, Color y) => x.Equals(y);
-        public static bool operator !=(Color x, Color y) => !x.Equals(y);
-        public bool Equals(Color other) => r == other.r && g == other.g && b == other.b && a == other.a;
-        public override bool Equals(object other) => other is Color c && Equals(c);
-        public override int GetHashCode() => r.GetHashCode() ^ (g.GetHashCode() << 2) ^ (b.GetHashCode() >> 2) ^ (a.GetHashCode() >> 1);
-
-        public override string ToString()
-        {
-            return "RGBA(" + r.ToString("F3", CultureInfo.InvariantCulture) + ", " + g.ToString("F3", CultureInfo.InvariantCulture) + ", "
-                + b.ToString("F3", CultureInfo.InvariantCulture) + ", " + a.ToString("F3", CultureInfo.InvariantCulture) + ")";
-        }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: the object model (Object, GameObject) and the serialization attributes.
+// Stand-in for the Unity engine: the object model (Object, GameObject).
 using System;
 using System.Collections.Generic;
 
@@ -8,14 +8,6 @@ namespace UnityEngine
     public enum FindObjectsSortMode
     {
         None,
-        InstanceID,
-    }
-
-    /// <summary>Whether object searches also return objects on inactive GameObjects.</summary>
-    public enum FindObjectsInactive
-    {
-        Exclude,
-        Include,
     }
 
     /// <summary>
@@ -66,15 +58,9 @@ namespace UnityEngine
         }
 
         public override int GetHashCode() => m_instanceId;
-        public override string ToString() => name + " (" + GetType().FullName + ")";
 
         /// <summary>Destroys at once (no end-of-frame deferral): OnDisable/OnDestroy first, then the object reads as null.</summary>
         public static void Destroy(Object obj) => Lifecycle.Destroy(obj);
-
-        /// <summary>The delay is ignored: destroys at once.</summary>
-        public static void Destroy(Object obj, float t) => Lifecycle.Destroy(obj);
-
-        public static void DestroyImmediate(Object obj) => Lifecycle.Destroy(obj);
 
         /// <summary>Keeps the object's root through <see cref="EngineHost.ResetScene"/>.</summary>
         public static void DontDestroyOnLoad(Object target)
@@ -88,65 +74,25 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object
         {
-            return (T)Cloner.Clone(original, null, Cloner.Placement.Original, Vector3.zero, Quaternion.identity);
+            return (T)Cloner.Clone(original, Cloner.Placement.Original, Vector3.zero, Quaternion.identity);
         }
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
-            return (T)Cloner.Clone(original, null, Cloner.Placement.World, position, rotation);
+            return (T)Cloner.Clone(original, Cloner.Placement.World, position, rotation);
         }
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            return (T)Cloner.Clone(original, parent, Cloner.Placement.World, position, rotation);
-        }
-
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
-        {
-            return (T)Cloner.Clone(original, parent, Cloner.Placement.Local, Vector3.zero, Quaternion.identity);
-        }
-
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
-        {
-            return (T)Cloner.Clone(original, parent, worldPositionStays ? Cloner.Placement.Original : Cloner.Placement.Local,
-                Vector3.zero, Quaternion.identity);
-        }
-
-        public static Object Instantiate(Object original) => Instantiate<Object>(original);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Instantiate<Object>(original, position, rotation);
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
-        {
-            return Instantiate<Object>(original, position, rotation, parent);
-        }
-
-        public static Object Instantiate(Object original, Transform parent) => Instantiate<Object>(original, parent);
 
         /// <summary>Live scene objects of type T (components or GameObjects) on active GameObjects; prefab assets are never returned.</summary>
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
         {
-            return FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
-        }
-
-        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
-        {
-            List<T> result = Scene.FindAll<T>(findObjectsInactive == FindObjectsInactive.Include);
-            if (sortMode == FindObjectsSortMode.InstanceID)
-            {
-                result.Sort((a, b) => a.GetInstanceID().CompareTo(b.GetInstanceID()));
-            }
-            return result.ToArray();
+            return Scene.FindAll<T>().ToArray();
         }
 
         public static T FindFirstObjectByType<T>() where T : Object
         {
-            List<T> result = Scene.FindAll<T>(false);
+            List<T> result = Scene.FindAll<T>();
             return result.Count > 0 ? result[0] : null;
         }
-
-        public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
 
         /// <summary>Copy of a non-GameObject object (used by Instantiate for assets such as materials and meshes).</summary>
         internal virtual Object CloneAsset()
@@ -181,10 +127,6 @@ namespace UnityEngine
 
         internal bool m_dontDestroy;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -203,7 +145,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_transform;
-        public GameObject gameObject => this;
 
         public int layer
         {
@@ -332,43 +273,6 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in m_components)
-            {
-                if (type.IsInstanceOfType(c))
-                {
-                    return c;
-                }
-            }
-            return null;
-        }
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
-        public T[] GetComponents<T>()
-        {
-            List<T> result = new List<T>();
-            GetComponents(result);
-            return result.ToArray();
-        }
-
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            foreach (Component c in m_components)
-            {
-                if (c is T found)
-                {
-                    results.Add(found);
-                }
-            }
-        }
-
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
 
         /// <summary>Depth-first from this object; without includeInactive, inactive objects and disabled behaviours are skipped.</summary>
@@ -455,108 +359,5 @@ namespace UnityEngine
             }
             return default;
         }
-
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-
-        public T[] GetComponentsInParent<T>(bool includeInactive)
-        {
-            List<T> result = new List<T>();
-            for (Transform t = m_transform; t != null; t = t.m_parent)
-            {
-                GameObject go = t.m_gameObject;
-                if (!includeInactive && !go.activeInHierarchy)
-                {
-                    continue;
-                }
-                foreach (Component c in go.m_components)
-                {
-                    if (c is T found)
-                    {
-                        result.Add(found);
-                    }
-                }
-            }
-            return result.ToArray();
-        }
-    }
-
-    /// <summary>Marks a private field as copied by Instantiate.</summary>
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute
-    {
-    }
-
-    /// <summary>Editor-only marker; no effect here.</summary>
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class HideInInspector : Attribute
-    {
-    }
-
-    /// <summary>Editor-only marker; no effect here.</summary>
-    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
-    public sealed class HeaderAttribute : Attribute
-    {
-        public HeaderAttribute(string header)
-        {
-            this.header = header;
-        }
-
-        public string header { get; }
-    }
-
-    /// <summary>Editor-only marker; no effect here.</summary>
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class TooltipAttribute : Attribute
-    {
-        public TooltipAttribute(string tooltip)
-        {
-            this.tooltip = tooltip;
-        }
-
-        public string tooltip { get; }
-    }
-
-    /// <summary>Editor-only marker; no effect here.</summary>
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class RangeAttribute : Attribute
-    {
-        public RangeAttribute(float min, float max)
-        {
-            this.min = min;
-            this.max = max;
-        }
-
-        public float min { get; }
-        public float max { get; }
-    }
-
-    /// <summary>Marker only: the listed components are NOT added automatically here.</summary>
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
-    public sealed class RequireComponent : Attribute
-    {
-        public RequireComponent(Type requiredComponent)
-        {
-            m_Type0 = requiredComponent;
-        }
-
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent)
-        {
-            m_Type1 = requiredComponent2;
-        }
-
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) : this(requiredComponent, requiredComponent2)
-        {
-            m_Type2 = requiredComponent3;
-        }
-
-        public Type m_Type0;
-        public Type m_Type1;
-        public Type m_Type2;
-    }
-
-    /// <summary>Marker only; no effect here.</summary>
-    [AttributeUsage(AttributeTargets.Class, Inherited = false)]
-    public sealed class DisallowMultipleComponent : Attribute
-    {
     }
 }

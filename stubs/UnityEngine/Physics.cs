@@ -12,26 +12,10 @@ namespace UnityEngine
         Collide = 2,
     }
 
-    /// <summary>A bit mask of layers over one fixed table of layer names.</summary>
+    /// <summary>Layer masks over one fixed table of layer names.</summary>
     public struct LayerMask
     {
         private static readonly string[] s_layerNames = BuildLayerTable();
-        private int m_mask;
-
-        public int value
-        {
-            get => m_mask;
-            set => m_mask = value;
-        }
-
-        public static implicit operator int(LayerMask mask) => mask.m_mask;
-
-        public static implicit operator LayerMask(int intVal)
-        {
-            LayerMask mask;
-            mask.m_mask = intVal;
-            return mask;
-        }
 
         /// <summary>Mask with the bits of the named layers; unknown names are ignored.</summary>
         public static int GetMask(params string[] layerNames)
@@ -57,8 +41,6 @@ namespace UnityEngine
             }
             return Array.IndexOf(s_layerNames, layerName);
         }
-
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_layerNames[layer] : "";
 
         private static string[] BuildLayerTable()
         {
@@ -119,8 +101,6 @@ namespace UnityEngine
             Shape shape = GetShape();
             return shape.isSphere ? ClosestOnSphere(shape, position) : ClosestOnBox(shape, position);
         }
-
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
 
         /// <summary>Casts against this collider alone.</summary>
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
@@ -405,10 +385,8 @@ namespace UnityEngine
 
         private static readonly HashSet<long> s_ignoredPairs = new HashSet<long>();
 
-        /// <summary>Whether QueryTriggerInteraction.UseGlobal reports triggers (default true).</summary>
-        public static bool queriesHitTriggers { get; set; } = true;
-
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+        /// <summary>Whether QueryTriggerInteraction.UseGlobal reports triggers (always true).</summary>
+        public static bool queriesHitTriggers { get; } = true;
 
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -433,18 +411,6 @@ namespace UnityEngine
             return found;
         }
 
-        public static bool Raycast(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return Raycast(ray.origin, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-        }
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        }
-
         /// <summary>Every collider along the ray, once each, in no particular order.</summary>
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -458,28 +424,6 @@ namespace UnityEngine
                 }
             }
             return hits.ToArray();
-        }
-
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-        }
-
-        /// <summary>Like RaycastAll, writing at most results.Length hits; returns the count.</summary>
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            RaycastHit[] hits = RaycastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction);
-            int count = Math.Min(hits.Length, results.Length);
-            Array.Copy(hits, results, count);
-            return count;
-        }
-
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
         }
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
@@ -502,11 +446,6 @@ namespace UnityEngine
             return OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
         }
 
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents)
-        {
-            return OverlapBox(center, halfExtents, Quaternion.identity);
-        }
-
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
@@ -517,11 +456,6 @@ namespace UnityEngine
                 half = new Vector3(Math.Abs(halfExtents.x), Math.Abs(halfExtents.y), Math.Abs(halfExtents.z)),
             };
             return Overlap(query, layerMask, queryTriggerInteraction).ToArray();
-        }
-
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results)
-        {
-            return OverlapBoxNonAlloc(center, halfExtents, results, Quaternion.identity);
         }
 
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation,

@@ -4,13 +4,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    /// <summary>Relative space for Translate and Rotate.</summary>
-    public enum Space
-    {
-        World,
-        Self,
-    }
-
     /// <summary>
     /// Position, rotation and scale of a GameObject relative to its parent, and the hierarchy. World values are
     /// computed from the parent chain; enumerating a Transform yields a snapshot of its direct children.
@@ -27,11 +20,7 @@ namespace UnityEngine
         {
         }
 
-        public Transform parent
-        {
-            get => m_parent;
-            set => SetParent(value, true);
-        }
+        public Transform parent => m_parent;
 
         public Transform root
         {
@@ -45,10 +34,6 @@ namespace UnityEngine
                 return t;
             }
         }
-
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
-        public int GetSiblingIndex() => m_parent != null ? m_parent.m_children.IndexOf(this) : 0;
 
         public Vector3 localPosition
         {
@@ -68,12 +53,6 @@ namespace UnityEngine
             set => m_localScale = value;
         }
 
-        public Vector3 localEulerAngles
-        {
-            get => m_localRotation.eulerAngles;
-            set => m_localRotation = Quaternion.Euler(value);
-        }
-
         public Vector3 position
         {
             get => m_parent != null ? m_parent.TransformPoint(m_localPosition) : m_localPosition;
@@ -86,32 +65,11 @@ namespace UnityEngine
             set => m_localRotation = m_parent != null ? Quaternion.Inverse(m_parent.rotation) * value : value;
         }
 
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value);
-        }
-
         /// <summary>World scale as the product of local scales along the chain (rotation skew ignored).</summary>
         public Vector3 lossyScale => m_parent != null ? Vector3.Scale(m_parent.lossyScale, m_localScale) : m_localScale;
 
-        public Vector3 forward
-        {
-            get => rotation * Vector3.forward;
-            set => rotation = Quaternion.LookRotation(value);
-        }
-
-        public Vector3 up
-        {
-            get => rotation * Vector3.up;
-            set => rotation = Quaternion.FromToRotation(Vector3.up, value);
-        }
-
-        public Vector3 right
-        {
-            get => rotation * Vector3.right;
-            set => rotation = Quaternion.FromToRotation(Vector3.right, value);
-        }
+        public Vector3 forward => rotation * Vector3.forward;
+        public Vector3 up => rotation * Vector3.up;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
         {
@@ -131,48 +89,6 @@ namespace UnityEngine
             Vector3 p = m_parent != null ? m_parent.InverseTransformPoint(position) : position;
             return DivideScale(Quaternion.Inverse(m_localRotation) * (p - m_localPosition), m_localScale);
         }
-
-        /// <summary>Local vector to world vector, with scale but without position.</summary>
-        public Vector3 TransformVector(Vector3 vector)
-        {
-            Vector3 v = m_localRotation * Vector3.Scale(m_localScale, vector);
-            return m_parent != null ? m_parent.TransformVector(v) : v;
-        }
-
-        public Vector3 InverseTransformVector(Vector3 vector)
-        {
-            Vector3 v = m_parent != null ? m_parent.InverseTransformVector(vector) : vector;
-            return DivideScale(Quaternion.Inverse(m_localRotation) * v, m_localScale);
-        }
-
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-
-        public void Translate(Vector3 translation) => Translate(translation, Space.Self);
-
-        public void Translate(Vector3 translation, Space relativeTo)
-        {
-            position += relativeTo == Space.Self ? TransformDirection(translation) : translation;
-        }
-
-        public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
-        public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(new Vector3(xAngle, yAngle, zAngle), Space.Self);
-
-        public void Rotate(Vector3 eulers, Space relativeTo)
-        {
-            Quaternion delta = Quaternion.Euler(eulers);
-            if (relativeTo == Space.Self)
-            {
-                m_localRotation = m_localRotation * delta;
-            }
-            else
-            {
-                rotation = delta * rotation;
-            }
-        }
-
-        public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position, Vector3.up);
-        public void LookAt(Transform target) => LookAt(target.position);
 
         public void SetParent(Transform p) => SetParent(p, true);
 
@@ -214,14 +130,6 @@ namespace UnityEngine
                 m_localScale = p != null ? DivideScale(worldScale, p.lossyScale) : worldScale;
             }
             Lifecycle.Refresh(m_gameObject);
-        }
-
-        public void DetachChildren()
-        {
-            foreach (Transform child in m_children.ToArray())
-            {
-                child.SetParent(null, true);
-            }
         }
 
         /// <summary>True for this transform itself and for every descendant of <paramref name="parent"/>.</summary>
