@@ -26,6 +26,15 @@ namespace ShipBuildMod.Tests
             Scene = main.AddComponent<ZNetScene>();
             Game = main.AddComponent<Game>();
             main.AddComponent<EnvMan>();
+            main.AddComponent<Minimap>();
+
+            GameObject player = EngineHost.CreatePrefab("Player");
+            player.layer = LayerMask.NameToLayer("character");
+            GameObject eye = new GameObject("eye");
+            eye.transform.SetParent(player.transform, false);
+            eye.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+            player.AddComponent<Player>().m_eye = eye.transform;
+            Game.m_playerPrefab = player;
         }
 
         internal GameObject Prefab(string name)
@@ -151,25 +160,18 @@ namespace ShipBuildMod.Tests
         }
 
         /// <summary>
-        /// The local player at a point, with an eye 1.6 m up and the game camera there.
+        /// The local player at a point, made from the game's player prefab (an eye 1.6 m up), with the
+        /// game camera at the eye.
         /// </summary>
         internal Player SpawnPlayer(Vector3 position)
         {
-            GameObject go = new GameObject("Player");
-            go.layer = LayerMask.NameToLayer("character");
-            go.transform.position = position;
-            Player player = go.AddComponent<Player>();
-            GameObject eye = new GameObject("eye");
-            eye.transform.SetParent(go.transform, false);
-            eye.transform.localPosition = new Vector3(0f, 1.6f, 0f);
-            player.m_eye = eye.transform;
+            Player player = Object.Instantiate(Game.m_playerPrefab, position, Quaternion.identity).GetComponent<Player>();
             AccessTools.Method(typeof(Player), "SetLocalPlayer").Invoke(player, null);
-
             GameObject camera = new GameObject("camera");
             camera.tag = "MainCamera";
             camera.AddComponent<Camera>();
             camera.AddComponent<GameCamera>();
-            camera.transform.position = eye.transform.position;
+            camera.transform.position = player.m_eye.position;
             return player;
         }
 

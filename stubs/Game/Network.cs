@@ -576,12 +576,12 @@ public class ZoneSystem : MonoBehaviour
     }
 
     /// <summary>
-    /// Casts down onto the ground below the point.
+    /// Casts down onto the solid ground below the point.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool FindFloor(Vector3 p, out float height)
     {
-        if (Physics.Raycast(p + Vector3.up * 500f, Vector3.down, out RaycastHit hit, 1000f, LayerMask.GetMask("Default", "static_solid", "terrain", "vehicle", "piece")))
+        if (Physics.Raycast(p + Vector3.up * 500f, Vector3.down, out RaycastHit hit, 1000f, LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain")))
         {
             height = hit.point.y;
             return true;
