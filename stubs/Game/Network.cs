@@ -65,7 +65,6 @@ public struct ZDOID : IEquatable<ZDOID>
         ID = id;
     }
 
-    public bool IsNone() => UserID == 0L && ID == 0U;
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
     public override int GetHashCode() => UserID.GetHashCode() ^ (int)ID;
@@ -93,10 +92,7 @@ public static class ZDOExtraData
 {
     public enum ConnectionType
     {
-        None,
-        Portal,
-        SyncTransform,
-        Target
+        Portal = 1
     }
 }
 
@@ -119,8 +115,6 @@ public class ZDO
     private readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
     private readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
     private readonly Dictionary<int, Vector3> m_vec3 = new Dictionary<int, Vector3>();
-    private readonly Dictionary<int, Quaternion> m_quats = new Dictionary<int, Quaternion>();
-    private readonly Dictionary<int, byte[]> m_byteArrays = new Dictionary<int, byte[]>();
     private readonly Dictionary<ZDOExtraData.ConnectionType, ZDOID> m_connections = new Dictionary<ZDOExtraData.ConnectionType, ZDOID>();
 
     public ZDO(ZDOID uid, Vector3 position)
@@ -137,7 +131,6 @@ public class ZDO
 
     public long GetOwner() => m_owner;
     public void SetOwner(long owner) => m_owner = owner;
-    public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
 
     public Vector3 GetPosition() => m_position;
@@ -167,18 +160,13 @@ public class ZDO
     public void Set(int hash, long value) => m_longs[hash] = value;
     public void Set(int hash, string value) => m_strings[hash] = value;
     public void Set(int hash, Vector3 value) => m_vec3[hash] = value;
-    public void Set(int hash, Quaternion value) => m_quats[hash] = value;
-    public void Set(int hash, byte[] value) => m_byteArrays[hash] = value;
 
     public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out float v) ? v : defaultValue;
-    public int GetInt(int hash, int defaultValue = 0) => m_ints.TryGetValue(hash, out int v) ? v : defaultValue;
     public bool GetBool(int hash, bool defaultValue = false) => m_ints.TryGetValue(hash, out int v) ? v != 0 : defaultValue;
     public long GetLong(int hash, long defaultValue = 0L) => m_longs.TryGetValue(hash, out long v) ? v : defaultValue;
     public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out string v) ? v : defaultValue;
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vec3.TryGetValue(hash, out Vector3 v) ? v : defaultValue;
     public bool GetVec3(int hash, out Vector3 value) => m_vec3.TryGetValue(hash, out value);
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => m_quats.TryGetValue(hash, out Quaternion v) ? v : defaultValue;
-    public byte[] GetByteArray(int hash, byte[] defaultValue = null) => m_byteArrays.TryGetValue(hash, out byte[] v) ? v : defaultValue;
 
     public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) => m_connections.TryGetValue(type, out ZDOID id) ? id : ZDOID.None;
     public void SetConnection(ZDOExtraData.ConnectionType type, ZDOID target) => m_connections[type] = target;
@@ -216,8 +204,6 @@ public class ZDO
         WriteMap(pkg, m_longs, pkg.Write);
         WriteMap(pkg, m_strings, pkg.Write);
         WriteMap(pkg, m_vec3, pkg.Write);
-        WriteMap(pkg, m_quats, pkg.Write);
-        WriteMap(pkg, m_byteArrays, pkg.Write);
         pkg.Write(m_connections.Count);
         foreach (KeyValuePair<ZDOExtraData.ConnectionType, ZDOID> pair in m_connections)
         {
@@ -237,8 +223,6 @@ public class ZDO
         ReadMap(pkg, m_longs, pkg.ReadLong);
         ReadMap(pkg, m_strings, pkg.ReadString);
         ReadMap(pkg, m_vec3, pkg.ReadVector3);
-        ReadMap(pkg, m_quats, pkg.ReadQuaternion);
-        ReadMap(pkg, m_byteArrays, pkg.ReadByteArray);
         m_connections.Clear();
         int connections = pkg.ReadInt();
         for (int i = 0; i < connections; i++)
@@ -301,7 +285,6 @@ public class ZPackage
     public void Write(uint data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);
     public void Write(float data) => m_writer.Write(data);
-    public void Write(bool data) => m_writer.Write(data);
     public void Write(string data) => m_writer.Write(data);
 
     public void Write(byte[] data)
@@ -335,16 +318,10 @@ public class ZPackage
     public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
     public float ReadSingle() => m_reader.ReadSingle();
-    public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
-    public byte[] ReadByteArray() => m_reader.ReadBytes(ReadInt());
     public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
     public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
     public ZDOID ReadZDOID() => new ZDOID(ReadLong(), ReadUInt());
-
-    public void SetPos(int pos) => m_stream.Position = pos;
-    public int GetPos() => (int)m_stream.Position;
-    public int Size() => (int)m_stream.Length;
 
     /// <summary>
     /// Exactly the bytes written.
@@ -390,15 +367,6 @@ public class ZDOMan
         m_objectsByID[zdo.m_uid] = zdo;
         AddIfPortal(zdo, prefabHash);
         return zdo;
-    }
-
-    /// <summary>
-    /// Adds a ZDO read from a save or from another peer.
-    /// </summary>
-    public void AddLoadedZDO(ZDO zdo)
-    {
-        m_objectsByID[zdo.m_uid] = zdo;
-        AddIfPortal(zdo, zdo.GetPrefab());
     }
 
     public ZDO GetZDO(ZDOID id)

@@ -13,13 +13,10 @@ public interface IPlaced
 
 public interface Hoverable
 {
-    string GetHoverText();
-    string GetHoverName();
 }
 
 public interface Interactable
 {
-    bool Interact(Humanoid user, bool hold, bool alt);
 }
 
 public class Heightmap : MonoBehaviour
@@ -28,21 +25,12 @@ public class Heightmap : MonoBehaviour
     public enum Biome
     {
         None = 0,
-        Meadows = 1,
-        Swamp = 2,
-        Mountain = 4,
-        BlackForest = 8,
-        Plains = 16,
-        AshLands = 32,
-        DeepNorth = 64,
-        Ocean = 256,
-        Mistlands = 512
+        Ocean = 256
     }
 }
 
 public class HitData
 {
-    public float m_damage;
 }
 
 public class Switch : MonoBehaviour
@@ -155,9 +143,6 @@ public class WearNTear : MonoBehaviour
         Stone,
         Iron,
         HardWood,
-        Marble,
-        Ashstone,
-        Ancient,
         ClothWood,
         ClothStone,
         ClothIron
@@ -290,9 +275,6 @@ public class Bed : MonoBehaviour, Hoverable, Interactable
 {
     public Transform m_spawnPoint;
 
-    public string GetHoverText() => "$piece_bed";
-    public string GetHoverName() => "$piece_bed";
-
     public Vector3 GetSpawnPoint() => m_spawnPoint != null ? m_spawnPoint.position : transform.position;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -333,9 +315,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
 {
     public List<string> m_items = new List<string>();
 
-    public string GetHoverText() => "$piece_chest";
-    public string GetHoverName() => "$piece_chest";
-
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         if (InventoryGui.instance != null)
@@ -374,18 +353,9 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     }
 }
 
-public class Door : MonoBehaviour, Hoverable, Interactable
+public class Door : MonoBehaviour
 {
     private int m_state;
-
-    public string GetHoverText() => "$piece_door";
-    public string GetHoverName() => "$piece_door";
-
-    public bool Interact(Humanoid user, bool hold, bool alt)
-    {
-        SetState(m_state == 0 ? 1 : 0);
-        return true;
-    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void SetState(int state)
@@ -467,7 +437,6 @@ public class EffectArea : MonoBehaviour
         None = 0,
         Heat = 1,
         Fire = 2,
-        PlayerBase = 4,
         Burning = 8
     }
 
@@ -652,11 +621,8 @@ public class TombStone : MonoBehaviour
 /// <summary>
 /// An item lying in the world, or hung up as a piece.
 /// </summary>
-public class ItemDrop : MonoBehaviour, Hoverable
+public class ItemDrop : MonoBehaviour
 {
-    public string GetHoverText() => name;
-    public string GetHoverName() => name;
-
     public bool IsPiece()
     {
         ZNetView view = GetComponent<ZNetView>();

@@ -11,7 +11,6 @@ public class MessageHud
 {
     public enum MessageType
     {
-        TopLeft = 1,
         Center = 2
     }
 }
@@ -63,7 +62,6 @@ public class Character : MonoBehaviour
     private Collider m_lastGroundCollider;
     private float m_maxAirAltitude;
     private bool m_groundContact;
-    private Vector3 m_lookDir = Vector3.forward;
 
     /// <summary>
     /// Swimming and death are set from the host side.
@@ -115,7 +113,6 @@ public class Character : MonoBehaviour
 
     public void SetLookDir(Vector3 dir, float transitionTime = 0f)
     {
-        m_lookDir = dir.normalized;
     }
 
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
@@ -133,16 +130,8 @@ public class Player : Humanoid
     {
         Valid,
         Invalid,
-        BlockedbyPlayer,
         NoBuildZone,
-        PrivateZone,
-        MoreSpace,
-        NoTeleportArea,
-        ExtensionMissingStation,
-        WrongBiome,
-        NeedCultivated,
-        NeedDirt,
-        NotInDungeon
+        PrivateZone
     }
 
     public static Player m_localPlayer;
@@ -164,8 +153,6 @@ public class Player : Humanoid
     private int m_placeRayMask;
     private int m_placeWaterRayMask;
     private RaycastHit[] m_raycastHoverHits = new RaycastHit[64];
-    private GameObject m_hovering;
-    private Character m_hoveringCreature;
     private Ship m_controlledShip;
     private bool m_noPlacementCost;
     private string m_lastMessage;
@@ -175,7 +162,6 @@ public class Player : Humanoid
     private Quaternion m_teleportFromRot;
     private float m_teleportTimer;
     private bool m_teleporting;
-    private bool m_distantTeleport;
 
     private void Awake()
     {
@@ -393,7 +379,6 @@ public class Player : Humanoid
             return false;
         }
         m_teleporting = true;
-        m_distantTeleport = distantTeleport;
         m_teleportTimer = 0f;
         m_teleportFromPos = transform.position;
         m_teleportFromRot = transform.rotation;
@@ -444,7 +429,6 @@ public class PlayerProfile
     public bool HaveLogoutPoint() => m_logoutPoint.HasValue;
     public Vector3 GetLogoutPoint() => m_logoutPoint ?? Vector3.zero;
     public void SetLogoutPoint(Vector3 point) => m_logoutPoint = point;
-    public void ClearLogoutPoint() => m_logoutPoint = null;
 
     public void SavePlayerData(Player player)
     {
@@ -493,7 +477,6 @@ public class Game : MonoBehaviour
     }
 
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
-    public void SetPlayerProfile(PlayerProfile profile) => m_playerProfile = profile;
 
     public void SavePlayerProfile(bool setLogoutPoint, bool ignoreTimer = false)
     {
