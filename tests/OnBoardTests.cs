@@ -6,28 +6,11 @@ using Object = UnityEngine.Object;
 
 namespace ShipBuildMod.Tests
 {
-    public class OnBoardTests : SceneTest
+    public class OnBoardTests : ShipSceneTest
     {
-        private readonly World m_world;
-        private readonly Ship m_ship;
-        private readonly string m_uuid;
-
         public OnBoardTests()
+            : base(Vector3.zero, Quaternion.Euler(0f, 30f, 0f))
         {
-            m_world = new World();
-            m_ship = m_world.SpawnShip(Vector3.zero, Quaternion.Euler(0f, 30f, 0f));
-            EngineHost.RunFrame(0.02f);
-            m_uuid = m_ship.GetComponent<ShipPiecesContainer>().ShipUUID;
-        }
-
-        /// <summary>
-        /// A piece attached to the ship at a local pose, once the scene has created it.
-        /// </summary>
-        private GameObject Attach(string prefab, Vector3 localPos)
-        {
-            ZDO zdo = World.ShipPieceZDO(prefab, m_uuid, localPos, m_ship.transform.TransformPoint(localPos));
-            EngineHost.RunFrames(2, 0.02f);
-            return World.Instance(zdo).gameObject;
         }
 
         private Vector3 OnShip(float x, float y, float z) => m_ship.transform.TransformPoint(new Vector3(x, y, z));
@@ -47,7 +30,7 @@ namespace ShipBuildMod.Tests
         public void Players_on_deck_stay_aboard_until_they_leave()
         {
             m_world.PiecePrefab("wood_floor");
-            Attach("wood_floor", new Vector3(0f, 0.5f, 0f));
+            Attached(Attach("wood_floor", new Vector3(0f, 0.5f, 0f)));
             World.AddBox(new GameObject("ground"), "terrain", new Vector3(8f, -0.5f, 0f), new Vector3(8f, 1f, 8f), "terrain");
             Player player = m_world.SpawnPlayer(OnShip(0f, 0.7f, 0f));
             Vector3 deck = OnShip(0f, 0.7f, 0f);
@@ -81,7 +64,7 @@ namespace ShipBuildMod.Tests
         public void Controls_teleports_and_doors()
         {
             m_world.PiecePrefab("wood_door", p => p.AddComponent<Door>());
-            GameObject door = Attach("wood_door", new Vector3(1f, 0.5f, 0f));
+            GameObject door = Attached(Attach("wood_door", new Vector3(1f, 0.5f, 0f)));
             Player player = m_world.SpawnPlayer(OnShip(0f, 3f, 12f));
             SetField(player, "m_controlledShip", m_ship);
             Assert.Same(m_ship, player.GetStandingOnShip());
@@ -112,7 +95,7 @@ namespace ShipBuildMod.Tests
                 flames.gameObject.AddComponent<EffectArea>().m_type = EffectArea.Type.Burning;
             });
             Vector3 before = OnShip(0f, 1f, 2f);
-            Attach("fire_pit", new Vector3(0f, 0.5f, 2f));
+            Attached(Attach("fire_pit", new Vector3(0f, 0.5f, 2f)));
             GameObject land = Object.Instantiate(m_world.Scene.GetPrefab("fire_pit"), new Vector3(30f, 0f, 30f), Quaternion.identity);
             m_ship.transform.position += new Vector3(10f, 0f, 0f);
             land.transform.position += new Vector3(10f, 0f, 0f);
@@ -158,12 +141,12 @@ namespace ShipBuildMod.Tests
                 station.m_roofCheckPoint.SetParent(p.transform, false);
                 station.m_roofCheckPoint.localPosition = new Vector3(0f, 1f, 0f);
             });
-            CraftingStation bench = Attach("piece_workbench", new Vector3(0f, 0.5f, 2f)).GetComponent<CraftingStation>();
+            CraftingStation bench = Attached(Attach("piece_workbench", new Vector3(0f, 0.5f, 2f))).GetComponent<CraftingStation>();
             Player player = m_world.SpawnPlayer(OnShip(0f, 0.5f, 0f));
             Assert.False(bench.CheckUsable(player, true));
             Assert.Equal("$msg_stationneedroof", Field<string>(player, "m_lastMessage"));
 
-            GameObject roof = Attach("wood_floor", new Vector3(0f, 3f, 2f));
+            Attached(Attach("wood_floor", new Vector3(0f, 3f, 2f)));
             Assert.True(bench.CheckUsable(player, true));
             bench.m_craftRequireFire = true;
             Assert.False(bench.CheckUsable(player, true));
@@ -219,7 +202,7 @@ namespace ShipBuildMod.Tests
         {
             InventoryGui gui = new GameObject("gui").AddComponent<InventoryGui>();
             m_world.PiecePrefab("piece_chest", p => p.AddComponent<Container>());
-            Container chest = Attach("piece_chest", new Vector3(0f, 0.5f, 0f)).GetComponent<Container>();
+            Container chest = Attached(Attach("piece_chest", new Vector3(0f, 0.5f, 0f))).GetComponent<Container>();
             Player player = m_world.SpawnPlayer(chest.transform.position + new Vector3(6f, 0f, 0f));
             chest.Interact(player, false, false);
             EngineHost.RunFrame(0.02f);

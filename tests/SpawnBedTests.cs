@@ -5,13 +5,10 @@ using Object = UnityEngine.Object;
 
 namespace ShipBuildMod.Tests
 {
-    public class SpawnBedTests : SceneTest
+    public class SpawnBedTests : ShipSceneTest
     {
         private static readonly Vector3 s_bedLocal = new Vector3(1f, 0.5f, 2f);
 
-        private readonly World m_world;
-        private readonly Ship m_ship;
-        private readonly string m_uuid;
         private readonly ZDO m_bed;
         private readonly Player m_player;
 
@@ -19,13 +16,10 @@ namespace ShipBuildMod.Tests
         /// A ship with a bed on deck and the local player in it; the player sleeps there.
         /// </summary>
         public SpawnBedTests()
+            : base(Vector3.zero, Quaternion.Euler(0f, 30f, 0f))
         {
-            m_world = new World();
-            m_ship = m_world.SpawnShip(Vector3.zero, Quaternion.Euler(0f, 30f, 0f));
-            EngineHost.RunFrame(0.02f);
-            m_uuid = m_ship.GetComponent<ShipPiecesContainer>().ShipUUID;
             m_world.PiecePrefab("bed", p => p.AddComponent<Bed>());
-            m_bed = World.ShipPieceZDO("bed", m_uuid, s_bedLocal, m_ship.transform.TransformPoint(s_bedLocal));
+            m_bed = Attach("bed", s_bedLocal);
             m_player = m_world.SpawnPlayer(m_ship.transform.TransformPoint(new Vector3(0f, 0.5f, 0f)));
             EngineHost.RunFrames(2, 0.02f);
             World.Sleep(Bed(m_bed), m_player);
@@ -48,9 +42,8 @@ namespace ShipBuildMod.Tests
         [Fact]
         public void Sleeping_on_a_ship_records_a_spawn_that_moves_with_it()
         {
-            ZDO other = World.ShipPieceZDO("bed", m_uuid, new Vector3(-1f, 0.5f, -2f), m_ship.transform.TransformPoint(new Vector3(-1f, 0.5f, -2f)));
-            EngineHost.RunFrames(2, 0.02f);
-            Bed(other).Interact(m_player, false, false);
+            ZDO other = Attach("bed", new Vector3(-1f, 0.5f, -2f));
+            Attached(other).GetComponent<Bed>().Interact(m_player, false, false);
 
             Assert.Equal(m_uuid, ShipNavigationManager.CurrentSpawnShipUUID);
             Assert.Equal(m_bed.m_uid.ToString(), ShipNavigationManager.CurrentSpawnBedZDOIDStr);

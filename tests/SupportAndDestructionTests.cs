@@ -7,23 +7,11 @@ using Object = UnityEngine.Object;
 
 namespace ShipBuildMod.Tests
 {
-    public class SupportAndDestructionTests : SceneTest
+    public class SupportAndDestructionTests : ShipSceneTest
     {
-        private readonly World m_world;
-        private readonly Ship m_ship;
-        private readonly string m_uuid;
-
         public SupportAndDestructionTests()
+            : base(new Vector3(2f, 0f, 1f), Quaternion.identity)
         {
-            m_world = new World();
-            m_ship = m_world.SpawnShip(new Vector3(2f, 0f, 1f), Quaternion.identity);
-            EngineHost.RunFrame(0.02f);
-            m_uuid = m_ship.GetComponent<ShipPiecesContainer>().ShipUUID;
-        }
-
-        private ZDO Attach(string prefab, Vector3 localPos)
-        {
-            return World.ShipPieceZDO(prefab, m_uuid, localPos, m_ship.transform.TransformPoint(localPos));
         }
 
         private static WearNTear Wear(ZDO zdo) => World.Instance(zdo).GetComponent<WearNTear>();
@@ -76,9 +64,7 @@ namespace ShipBuildMod.Tests
         public void Wear_on_ship_pieces_is_made_safe_and_land_pieces_keep_their_support()
         {
             m_world.PiecePrefab("wood_floor", p => new GameObject("visual", typeof(MeshRenderer)).transform.SetParent(p.transform, false));
-            ZDO zdo = Attach("wood_floor", new Vector3(0f, 0.5f, 1f));
-            EngineHost.RunFrames(2, 0.02f);
-            WearNTear piece = Wear(zdo);
+            WearNTear piece = Attached(Attach("wood_floor", new Vector3(0f, 0.5f, 1f))).GetComponent<WearNTear>();
             Object.Destroy(piece.transform.Find("visual").gameObject);
             Call(piece, "UpdateWear", 0f);
             Assert.Equal(Heightmap.Biome.Ocean, Field<Heightmap.Biome>(piece, "m_biome"));

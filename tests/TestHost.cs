@@ -92,4 +92,39 @@ namespace ShipBuildMod.Tests
             Assert.True(Quaternion.Angle(expected, actual) <= degrees, $"expected {expected.eulerAngles}, got {actual.eulerAngles}");
         }
     }
+
+    /// <summary>
+    /// A test on a scene with a ship, woken by one frame.
+    /// </summary>
+    public abstract class ShipSceneTest : SceneTest
+    {
+        protected readonly World m_world;
+        protected readonly Ship m_ship;
+        protected readonly string m_uuid;
+
+        protected ShipSceneTest(Vector3 position, Quaternion rotation)
+        {
+            m_world = new World();
+            m_ship = m_world.SpawnShip(position, rotation);
+            EngineHost.RunFrame(0.02f);
+            m_uuid = m_ship.GetComponent<ShipPiecesContainer>().ShipUUID;
+        }
+
+        /// <summary>
+        /// A ZDO naming the ship and a pose on it; the scene creates the piece on the next frames.
+        /// </summary>
+        protected ZDO Attach(string prefab, Vector3 localPos)
+        {
+            return World.ShipPieceZDO(prefab, m_uuid, localPos, m_ship.transform.TransformPoint(localPos));
+        }
+
+        /// <summary>
+        /// The piece of a ZDO, attached once two frames have run.
+        /// </summary>
+        protected static GameObject Attached(ZDO zdo)
+        {
+            EngineHost.RunFrames(2, 0.02f);
+            return World.Instance(zdo).gameObject;
+        }
+    }
 }

@@ -10,7 +10,7 @@ namespace ShipBuildMod.Tests
     /// Builds a game scene out of the stand-ins: the network singletons, prefabs, ships and a player.
     /// The mod caches its prefab check per prefab name, so prefabs of another makeup get another name.
     /// </summary>
-    internal sealed class World
+    public sealed class World
     {
         internal readonly ZNet Net;
         internal readonly ZNetScene Scene;
