@@ -74,7 +74,7 @@ namespace ShipBuildingMod
         {
             if (wnt == null) return;
             var nv = wnt.GetComponent<ZNetView>();
-            if (nv != null && nv.IsValid() && nv.IsOwner()) { if (SupportRef != null) SupportRef(wnt) = support; nv.GetZDO().Set(ZDOVars.s_support, support); }
+            if (nv != null && nv.IsValid() && nv.IsOwner()) { SupportRef(wnt) = support; nv.GetZDO().Set(ZDOVars.s_support, support); }
         }
 
         public static void SetMaxSupport(WearNTear wnt) { if (wnt == null) return; SetSupport(wnt, GetMaxSupport(wnt)); }
