@@ -209,8 +209,6 @@ namespace UnityEngine
 
         public bool HasProperty(int nameID) => m_floats.ContainsKey(nameID);
         public void SetFloat(int nameID, float value) => m_floats[nameID] = value;
-
-        internal override Object CloneAsset() => new Material(this);
     }
 
     /// <summary>A camera. <see cref="main"/> is the first live, enabled camera tagged "MainCamera".</summary>

@@ -368,13 +368,7 @@ namespace UnityEngine
             {
                 throw new ArgumentException("The Object you want to instantiate is null.");
             }
-            GameObject source = original as GameObject ?? (original as Component)?.gameObject;
-            if (source == null)
-            {
-                Object copy = original.CloneAsset();
-                copy.name = original.name + "(Clone)";
-                return copy;
-            }
+            GameObject source = original as GameObject ?? ((Component)original).gameObject;
 
             Dictionary<Object, Object> map = new Dictionary<Object, Object>(RefComparer.s_instance);
             List<GameObject> built = new List<GameObject>();
@@ -468,13 +462,9 @@ namespace UnityEngine
                 List<FieldInfo> list = new List<FieldInfo>();
                 for (Type t = type; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
                 {
-                    foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly))
                     {
-                        if (field.IsInitOnly || field.IsNotSerialized || typeof(Delegate).IsAssignableFrom(field.FieldType))
-                        {
-                            continue;
-                        }
-                        if (field.IsPublic)
+                        if (!field.IsInitOnly && !field.IsNotSerialized && !typeof(Delegate).IsAssignableFrom(field.FieldType))
                         {
                             list.Add(field);
                         }

@@ -93,15 +93,6 @@ namespace UnityEngine
             List<T> result = Scene.FindAll<T>();
             return result.Count > 0 ? result[0] : null;
         }
-
-        /// <summary>Copy of a non-GameObject object (used by Instantiate for assets such as materials and meshes).</summary>
-        internal virtual Object CloneAsset()
-        {
-            Object copy = (Object)MemberwiseClone();
-            copy.m_instanceId = ++s_nextInstanceId;
-            copy.m_destroyed = false;
-            return copy;
-        }
     }
 
     /// <summary>
