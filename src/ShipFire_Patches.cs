@@ -22,17 +22,17 @@ namespace ShipBuildingMod
 
                 Bounds bounds = entry.Key;
                 // Bounds stored for ship fires become stale once the ship moves, so the current
-                // collider bounds are used, grown by 0.25 to match the "Plus025" checks; inactive
-                // or disabled ship fires are skipped.
+                // collider bounds are used; inactive or disabled ship fires are skipped. Every
+                // area's bounds are grown by 0.25 to match the "Plus025" checks.
                 if (area.GetComponentInParent<Ship>() != null || area.GetComponentInParent<ShipPieceTag>() != null)
                 {
                     if (!area.isActiveAndEnabled) continue;
                     Collider? collider = area.GetComponent<Collider>();
                     if (collider == null || !collider.enabled || !collider.gameObject.activeInHierarchy) continue;
                     bounds = collider.bounds;
-                    bounds.Expand(new Vector3(0.25f, 0.25f, 0.25f));
                 }
 
+                bounds.Expand(new Vector3(0.25f, 0.25f, 0.25f));
                 if (bounds.Contains(point)) return area;
             }
 

@@ -83,7 +83,8 @@ namespace ShipBuildMod.Tests
         }
 
         /// <summary>
-        /// J15: a fire on a ship burns where the ship has taken it; a fire on land keeps its bounds.
+        /// J15: a fire on a ship burns where the ship has taken it; a fire on land keeps its bounds,
+        /// grown by 0.25 as on a ship.
         /// </summary>
         [Fact]
         public void Fire_on_a_ship_burns_where_the_ship_is()
@@ -103,6 +104,7 @@ namespace ShipBuildMod.Tests
             Assert.True(EffectArea.IsPointPlus025InsideBurningArea(OnShip(0f, 1f, 2f)));
             Assert.Null(EffectArea.GetBurningAreaPointPlus025(before));
             Assert.NotNull(EffectArea.GetBurningAreaPointPlus025(new Vector3(30f, 0.5f, 30f)));
+            Assert.NotNull(EffectArea.GetBurningAreaPointPlus025(new Vector3(30f, 0.5f, 30.6f)));
             Assert.False(EffectArea.IsPointPlus025InsideBurningArea(new Vector3(40f, 0.5f, 30f)));
         }
 
