@@ -38,8 +38,9 @@ namespace ShipBuildMod.Tests
         private static Vector3 Exit(Transform portal) => portal.position + portal.forward + Vector3.up;
 
         /// <summary>
-        /// J13: a ship portal carried into another zone is in its new sector bucket once and in no
-        /// other, and while its instance lives CreateObject hands that instance back.
+        /// J13: a ship portal carried into another zone, here or on another peer's ship, is in its new
+        /// sector bucket once and in no other, and while its instance lives CreateObject hands that
+        /// instance back.
         /// </summary>
         [Fact]
         public void Ship_portal_moves_to_its_new_sector_once()
@@ -56,6 +57,14 @@ namespace ShipBuildMod.Tests
             Assert.Single(buckets[new ZoneSystem.SectorIndex(new Vector2s(1, 0))], portal);
             Assert.Single(buckets.Values, bucket => bucket.Contains(portal));
             Assert.Same(instance, Call<GameObject>(ZNetScene.instance, "CreateObject", portal));
+
+            ZDO carried = World.ShipPieceZDO("portal_wood", "ship-other", Vector3.up, new Vector3(-40f, 0.6f, 0f));
+            ZDO sent = new ZDO(carried.m_uid, new Vector3(-40f, 0.6f, 40f));
+            sent.SetPrefab(carried.GetPrefab());
+            sent.Set(ShipBuildPlugin.HashShipParent, "ship-other");
+            World.Arrive(carried, sent);
+            Assert.Single(buckets[new ZoneSystem.SectorIndex(new Vector2s(-1, 1))], carried);
+            Assert.Single(buckets.Values, bucket => bucket.Contains(carried));
         }
 
         /// <summary>

@@ -177,10 +177,14 @@ public class ZDO
     public void Save(ZPackage pkg) => Write(pkg);
 
     /// <summary>
-    /// Reads what Save wrote.
+    /// Reads what Save wrote and indexes a portal.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Load(ZPackage pkg, int version) => Read(pkg);
+    public void Load(ZPackage pkg, int version)
+    {
+        Read(pkg);
+        ZDOMan.instance.AddIfPortal(this, m_prefab);
+    }
 
     /// <summary>
     /// Writes the ZDO for another peer.
@@ -188,10 +192,14 @@ public class ZDO
     public void Serialize(ZPackage pkg) => Write(pkg);
 
     /// <summary>
-    /// Reads what Serialize wrote, as data arriving from another peer.
+    /// Reads what Serialize wrote, as data arriving from another peer, and indexes a portal.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Deserialize(ZPackage pkg) => Read(pkg);
+    public void Deserialize(ZPackage pkg)
+    {
+        Read(pkg);
+        ZDOMan.instance.AddIfPortal(this, m_prefab);
+    }
 
     private void Write(ZPackage pkg)
     {
