@@ -81,11 +81,12 @@ namespace ShipBuildingMod
 
         /// <summary>
         /// The first collider is taken even if it is a trigger or null-checked later ones are
-        /// skipped. With no colliders, a half-metre box at the piece position stands in.
+        /// skipped. Inactive colliders are left out. With no active colliders, a half-metre box at the
+        /// piece position stands in.
         /// </summary>
         public static Bounds GetTotalBounds(WearNTear wnt)
         {
-            Collider[] colliders = wnt.GetComponentsInChildren<Collider>(true);
+            Collider[] colliders = wnt.GetComponentsInChildren<Collider>();
             if (colliders == null || colliders.Length == 0)
             {
                 return new Bounds(wnt.transform.position, Vector3.one * 0.5f);

@@ -21,7 +21,8 @@ namespace ShipBuildMod.Tests
         /// <summary>
         /// J9: deck pieces get their material's full support (95% when they support nothing), a piece
         /// on a pillar gets the pillar's support less the loss for distance and slope, a neighbour below
-        /// its own minimum passes nothing on, and pieces left in mid-air break when collapse is triggered.
+        /// its own minimum passes nothing on, an inactive worn-state collider does not stretch a piece's
+        /// bounds, and pieces left in mid-air break when collapse is triggered.
         /// </summary>
         [Fact]
         public void Ship_pieces_take_support_from_the_deck_and_from_each_other()
@@ -36,12 +37,13 @@ namespace ShipBuildMod.Tests
                 box.size = new Vector3(1f, 2f, 1f);
             });
             m_world.PiecePrefab("stone_floor", p => p.GetComponent<WearNTear>().m_materialType = WearNTear.MaterialType.Stone);
+            m_world.PiecePrefab("wood_floor_worn", p => World.AddBox(p, "worn", Vector3.zero, Vector3.one, "piece").gameObject.SetActive(false));
             ZDO deck = Attach("wood_floor", new Vector3(0f, 0.5f, -3f));
             ZDO open = Attach("wood_pole", new Vector3(1.5f, 0.5f, -3f));
             ZDO pillar = Attach("wood_pillar", new Vector3(0f, 0.5f, 0f));
             ZDO onPillar = Attach("wood_floor", new Vector3(0f, 2.5f, 0f));
             ZDO weak = Attach("stone_floor", new Vector3(0.9f, 1.45f, 0f));
-            ZDO beyond = Attach("wood_floor", new Vector3(1.8f, 1.5f, 0f));
+            ZDO beyond = Attach("wood_floor_worn", new Vector3(1.8f, 1.5f, 0f));
             EngineHost.RunFrames(3, 0.02f);
 
             Assert.Equal(100f, Support(deck));

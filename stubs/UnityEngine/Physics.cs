@@ -80,11 +80,15 @@ namespace UnityEngine
         /// <summary>The Rigidbody on this object or the nearest parent that has one.</summary>
         public Rigidbody attachedRigidbody => m_gameObject != null ? m_gameObject.GetComponentInParent<Rigidbody>(true) : null;
 
-        /// <summary>World-space axis-aligned box around the shape.</summary>
+        /// <summary>World-space axis-aligned box around the shape; an empty box at the origin on an inactive object.</summary>
         public Bounds bounds
         {
             get
             {
+                if (!m_gameObject.activeInHierarchy)
+                {
+                    return default;
+                }
                 if (this is SphereCollider sphere)
                 {
                     sphere.GetWorldSphere(out Vector3 center, out float radius);
