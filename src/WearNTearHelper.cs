@@ -157,8 +157,8 @@ namespace ShipBuildingMod
                 }
             }
 
-            // 3. Downward contact check against the ship colliders
-            Collider[] baseColliders = wnt.GetComponentsInChildren<Collider>(true);
+            // 3. Downward contact check from the active colliders against the ship colliders
+            Collider[] baseColliders = wnt.GetComponentsInChildren<Collider>();
             Collider[] shipColliders = container.GetCachedShipColliders();
 
             Vector3 downDir = -shipTransform.up;
