@@ -609,8 +609,8 @@ namespace ShipBuildingMod
                 return;
             }
 
-            // The player is removed only once grounded elsewhere, swimming, or out of range, so a
-            // jump on deck does not detach them.
+            // The player, and the ship from the current ships, are removed only once grounded
+            // elsewhere, swimming, or out of range, so a jump on deck does not detach them.
             bool leftPlatform = localPlayer.IsOnGround() && !onCurrentShip;
             bool isSwimming = localPlayer.IsSwimming();
             BoxCollider floatCollider = __instance.m_floatCollider;
@@ -622,6 +622,7 @@ namespace ShipBuildingMod
             if (leftPlatform || isSwimming || tooFar)
             {
                 players.Remove(localPlayer);
+                AccessTools.StaticFieldRefAccess<List<Ship>>(typeof(Ship), "s_currentShips")?.Remove(__instance);
             }
         }
     }
