@@ -570,6 +570,12 @@ namespace ShipBuildingMod
         private static readonly AccessTools.FieldRef<Ship, System.Collections.Generic.List<Player>> ShipPlayersRef =
             AccessTools.FieldRefAccess<Ship, System.Collections.Generic.List<Player>>("m_players");
 
+        /// <summary>
+        /// The vanilla list of ships the local player is on, looked up once and not on every fixed
+        /// update.
+        /// </summary>
+        private static readonly List<Ship> CurrentShips = AccessTools.StaticFieldRefAccess<List<Ship>>(typeof(Ship), "s_currentShips");
+
         [HarmonyPatch("CustomFixedUpdate")]
         [HarmonyPrefix]
         private static void CustomFixedUpdate_Prefix(Ship __instance)
@@ -602,7 +608,7 @@ namespace ShipBuildingMod
                     players.Add(localPlayer);
                     // The player is also added to the static list of current ships, which the
                     // vanilla ship code reads for ships the local player is on.
-                    var currentShipsField = AccessTools.StaticFieldRefAccess<List<Ship>>(typeof(Ship), "s_currentShips");
+                    var currentShipsField = CurrentShips;
                     if (currentShipsField != null && !currentShipsField.Contains(__instance))
                         currentShipsField.Add(__instance);
                 }
@@ -622,7 +628,7 @@ namespace ShipBuildingMod
             if (leftPlatform || isSwimming || tooFar)
             {
                 players.Remove(localPlayer);
-                AccessTools.StaticFieldRefAccess<List<Ship>>(typeof(Ship), "s_currentShips")?.Remove(__instance);
+                CurrentShips?.Remove(__instance);
             }
         }
     }
