@@ -14,8 +14,6 @@ namespace ShipBuildingMod
     [HarmonyPatch]
     public static class ShipSpawnAndPortal_Patches
     {
-        private const int SpawnDataMagic = 1112754225;
-
         private static PlayerProfile s_spawnProfile;
         private static long s_spawnWorld;
         private static bool s_useVanillaSpawn;
@@ -151,7 +149,7 @@ namespace ShipBuildingMod
         {
             if (__instance != Player.m_localPlayer) return;
 
-            if (__instance.m_customData.TryGetValue("ShipBuild_SpawnWorld", out string storedSpawnWorld))
+            if (__instance.m_customData.TryGetValue(ShipBuildPlugin.KeySpawnWorld, out string storedSpawnWorld))
             {
                 string worldUID = ZNet.instance.GetWorldUID().ToString(CultureInfo.InvariantCulture);
                 // The world UID is compared as an invariant-culture string, matching how Save
@@ -165,16 +163,16 @@ namespace ShipBuildingMod
                 }
             }
 
-            if (__instance.m_customData.TryGetValue("ShipBuild_SpawnShipUUID", out string shipUUID) &&
-                __instance.m_customData.TryGetValue("ShipBuild_SpawnBedLocalPos", out string bedLocalPosStr))
+            if (__instance.m_customData.TryGetValue(ShipBuildPlugin.KeySpawnShipUUID, out string shipUUID) &&
+                __instance.m_customData.TryGetValue(ShipBuildPlugin.KeySpawnBedLocalPos, out string bedLocalPosStr))
             {
                 ShipNavigationManager.CurrentSpawnShipUUID = shipUUID;
                 ShipNavigationManager.CurrentSpawnBedLocalPos = ShipNavigationManager.ParseVector3(bedLocalPosStr);
 
                 // Out straight into the static fields: a missing key sets them to null, which
                 // later checks treat as empty.
-                __instance.m_customData.TryGetValue("ShipBuild_SpawnShipZDOID", out ShipNavigationManager.CurrentSpawnShipZDOIDStr);
-                __instance.m_customData.TryGetValue("ShipBuild_SpawnBedZDOID", out ShipNavigationManager.CurrentSpawnBedZDOIDStr);
+                __instance.m_customData.TryGetValue(ShipBuildPlugin.KeySpawnShipZDOID, out ShipNavigationManager.CurrentSpawnShipZDOIDStr);
+                __instance.m_customData.TryGetValue(ShipBuildPlugin.KeySpawnBedZDOID, out ShipNavigationManager.CurrentSpawnBedZDOIDStr);
             }
             else
             {
@@ -189,12 +187,12 @@ namespace ShipBuildingMod
         [HarmonyPostfix]
         private static void Player_SetLocalPlayer_Postfix(Player __instance)
         {
-            if (__instance.m_customData.TryGetValue("ShipBuild_SpawnShipUUID", out string shipUUID) &&
-                __instance.m_customData.TryGetValue("ShipBuild_SpawnBedLocalPos", out string bedLocalPosStr))
+            if (__instance.m_customData.TryGetValue(ShipBuildPlugin.KeySpawnShipUUID, out string shipUUID) &&
+                __instance.m_customData.TryGetValue(ShipBuildPlugin.KeySpawnBedLocalPos, out string bedLocalPosStr))
             {
                 ShipNavigationManager.CurrentSpawnShipUUID = shipUUID;
                 ShipNavigationManager.CurrentSpawnBedLocalPos = ShipNavigationManager.ParseVector3(bedLocalPosStr);
-                __instance.m_customData.TryGetValue("ShipBuild_SpawnShipZDOID", out ShipNavigationManager.CurrentSpawnShipZDOIDStr);
+                __instance.m_customData.TryGetValue(ShipBuildPlugin.KeySpawnShipZDOID, out ShipNavigationManager.CurrentSpawnShipZDOIDStr);
             }
         }
 
@@ -206,26 +204,26 @@ namespace ShipBuildingMod
 
             // The world is stamped on every save, even with no ship spawn, so Load can tell which
             // world any leftover keys came from.
-            __instance.m_customData["ShipBuild_SpawnWorld"] = ZNet.instance.GetWorldUID()
+            __instance.m_customData[ShipBuildPlugin.KeySpawnWorld] = ZNet.instance.GetWorldUID()
                 .ToString(CultureInfo.InvariantCulture);
 
             if (!string.IsNullOrEmpty(ShipNavigationManager.CurrentSpawnShipUUID))
             {
-                __instance.m_customData["ShipBuild_SpawnShipUUID"] = ShipNavigationManager.CurrentSpawnShipUUID;
-                __instance.m_customData["ShipBuild_SpawnBedLocalPos"] = ShipNavigationManager.FormatVector3(ShipNavigationManager.CurrentSpawnBedLocalPos);
-                __instance.m_customData["ShipBuild_SpawnBedZDOID"] = ShipNavigationManager.CurrentSpawnBedZDOIDStr ?? "";
+                __instance.m_customData[ShipBuildPlugin.KeySpawnShipUUID] = ShipNavigationManager.CurrentSpawnShipUUID;
+                __instance.m_customData[ShipBuildPlugin.KeySpawnBedLocalPos] = ShipNavigationManager.FormatVector3(ShipNavigationManager.CurrentSpawnBedLocalPos);
+                __instance.m_customData[ShipBuildPlugin.KeySpawnBedZDOID] = ShipNavigationManager.CurrentSpawnBedZDOIDStr ?? "";
 
                 if (!string.IsNullOrEmpty(ShipNavigationManager.CurrentSpawnShipZDOIDStr))
                 {
-                    __instance.m_customData["ShipBuild_SpawnShipZDOID"] = ShipNavigationManager.CurrentSpawnShipZDOIDStr;
+                    __instance.m_customData[ShipBuildPlugin.KeySpawnShipZDOID] = ShipNavigationManager.CurrentSpawnShipZDOIDStr;
                 }
             }
             else
             {
-                __instance.m_customData.Remove("ShipBuild_SpawnShipUUID");
-                __instance.m_customData.Remove("ShipBuild_SpawnBedLocalPos");
-                __instance.m_customData.Remove("ShipBuild_SpawnShipZDOID");
-                __instance.m_customData.Remove("ShipBuild_SpawnBedZDOID");
+                __instance.m_customData.Remove(ShipBuildPlugin.KeySpawnShipUUID);
+                __instance.m_customData.Remove(ShipBuildPlugin.KeySpawnBedLocalPos);
+                __instance.m_customData.Remove(ShipBuildPlugin.KeySpawnShipZDOID);
+                __instance.m_customData.Remove(ShipBuildPlugin.KeySpawnBedZDOID);
             }
         }
 
@@ -267,7 +265,7 @@ namespace ShipBuildingMod
             pkg.Write(data.Length);
             // The magic goes last, so a profile saved without this trailer can be told apart by
             // its final int, and older readers that stop at the vanilla payload are not disturbed.
-            pkg.Write(SpawnDataMagic);
+            pkg.Write(ShipSpawnData.Magic);
         }
 
         private static void RestoreSpawnBeforePlayerLoad(PlayerProfile profile)

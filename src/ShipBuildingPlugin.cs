@@ -23,10 +23,10 @@ namespace ShipBuildingMod
         /// <summary>
         /// Stable hashes of the key strings, so the ZDO keys match between game sessions and peers.
         /// </summary>
-        public static readonly int HashShipParent = "ShipBuild_ParentUUID".GetStableHashCode();
-        public static readonly int HashShipUUID = "ShipBuild_ShipUUID".GetStableHashCode();
-        public static readonly int HashLocalPos = "ShipBuild_LocalPos".GetStableHashCode();
-        public static readonly int HashLocalRot = "ShipBuild_LocalRot".GetStableHashCode();
+        public static readonly int HashShipParent = KeyShipParent.GetStableHashCode();
+        public static readonly int HashShipUUID = KeyShipUUID.GetStableHashCode();
+        public static readonly int HashLocalPos = KeyLocalPos.GetStableHashCode();
+        public static readonly int HashLocalRot = KeyLocalRot.GetStableHashCode();
         /// <summary>
         /// Only this key has no matching string constant.
         /// </summary>

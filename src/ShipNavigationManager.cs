@@ -52,10 +52,10 @@ public static Vector3 ParseVector3(string s)
 
     if (Player.m_localPlayer != null)
     {
-        Player.m_localPlayer.m_customData["ShipBuild_SpawnShipUUID"] = shipUUID;
-        Player.m_localPlayer.m_customData["ShipBuild_SpawnBedLocalPos"] = FormatVector3(bedLocalPos);
-        Player.m_localPlayer.m_customData["ShipBuild_SpawnBedZDOID"] = CurrentSpawnBedZDOIDStr;
-        if (!string.IsNullOrEmpty(CurrentSpawnShipZDOIDStr)) Player.m_localPlayer.m_customData["ShipBuild_SpawnShipZDOID"] = CurrentSpawnShipZDOIDStr;
+        Player.m_localPlayer.m_customData[ShipBuildPlugin.KeySpawnShipUUID] = shipUUID;
+        Player.m_localPlayer.m_customData[ShipBuildPlugin.KeySpawnBedLocalPos] = FormatVector3(bedLocalPos);
+        Player.m_localPlayer.m_customData[ShipBuildPlugin.KeySpawnBedZDOID] = CurrentSpawnBedZDOIDStr;
+        if (!string.IsNullOrEmpty(CurrentSpawnShipZDOIDStr)) Player.m_localPlayer.m_customData[ShipBuildPlugin.KeySpawnShipZDOID] = CurrentSpawnShipZDOIDStr;
     }
 
     if (Game.instance != null)
@@ -77,10 +77,10 @@ public static Vector3 ParseVector3(string s)
 
     if (Player.m_localPlayer != null)
     {
-        Player.m_localPlayer.m_customData.Remove("ShipBuild_SpawnShipUUID");
-        Player.m_localPlayer.m_customData.Remove("ShipBuild_SpawnBedLocalPos");
-        Player.m_localPlayer.m_customData.Remove("ShipBuild_SpawnShipZDOID");
-        Player.m_localPlayer.m_customData.Remove("ShipBuild_SpawnBedZDOID");
+        Player.m_localPlayer.m_customData.Remove(ShipBuildPlugin.KeySpawnShipUUID);
+        Player.m_localPlayer.m_customData.Remove(ShipBuildPlugin.KeySpawnBedLocalPos);
+        Player.m_localPlayer.m_customData.Remove(ShipBuildPlugin.KeySpawnShipZDOID);
+        Player.m_localPlayer.m_customData.Remove(ShipBuildPlugin.KeySpawnBedZDOID);
     }
 }
 
