@@ -18,7 +18,7 @@ namespace ShipBuildingMod
         {
             // Null or empty UUIDs and destroyed views are ignored, so nothing is frozen without a
             // queue entry.
-            if (string.IsNullOrEmpty(shipUUID) || (UnityEngine.Object)piece == (UnityEngine.Object)null) return;
+            if (string.IsNullOrEmpty(shipUUID) || piece == null) return;
             if (!m_queue.ContainsKey(shipUUID))
                 m_queue[shipUUID] = new List<ZNetView>();
             // The same view can be enqueued again by a later Start; the list keeps it once, but
@@ -32,10 +32,10 @@ namespace ShipBuildingMod
             // Floating and transform sync stay off until the piece is registered on a ship;
             // nothing in this class turns them back on.
             Floating floater = piece.GetComponent<Floating>();
-            if ((UnityEngine.Object)floater != (UnityEngine.Object)null) floater.enabled = false;
+            if (floater != null) floater.enabled = false;
 
             ZSyncTransform zsync = piece.GetComponent<ZSyncTransform>();
-            if ((UnityEngine.Object)zsync != (UnityEngine.Object)null) zsync.enabled = false;
+            if (zsync != null) zsync.enabled = false;
         }
 
         /// <summary>Returns true if there are pieces waiting for a ship with this UUID.</summary>
@@ -59,7 +59,7 @@ namespace ShipBuildingMod
         {
             // A destroyed ship is rejected with the implicit Unity bool, which also catches
             // objects that are destroyed but not yet null.
-            if (string.IsNullOrEmpty(shipUUID) || !(bool)(UnityEngine.Object)ship) return;
+            if (string.IsNullOrEmpty(shipUUID) || !ship) return;
             List<ZNetView> pending;
             if (m_queue.TryGetValue(shipUUID, out pending))
             {
@@ -68,7 +68,7 @@ namespace ShipBuildingMod
                 for (int i = pending.Count - 1; i >= 0; i--)
                 {
                     ZNetView pieceView = pending[i];
-                    if ((bool)(UnityEngine.Object)pieceView && pieceView.IsValid())
+                    if (pieceView && pieceView.IsValid())
                     {
                         // The parent is read again because it may have changed while the piece
                         // waited; a piece now pointing elsewhere is dropped from this queue
@@ -92,7 +92,7 @@ namespace ShipBuildingMod
         /// </summary>
         public static void AttachToShip(Ship ship, ZNetView pieceView)
         {
-            if (!(bool)(UnityEngine.Object)ship || !(bool)(UnityEngine.Object)pieceView || !pieceView.IsValid()) return;
+            if (!ship || !pieceView || !pieceView.IsValid()) return;
 
             ShipPiecesContainer container = ship.GetComponent<ShipPiecesContainer>() ?? ship.gameObject.AddComponent<ShipPiecesContainer>();
             // Ensure UUID is set (in case listed before awake finishes)

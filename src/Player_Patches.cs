@@ -24,20 +24,18 @@ namespace ShipBuildingMod
         private static readonly AccessTools.FieldRef<Player, int> PlaceWaterRayMaskRef = AccessTools.FieldRefAccess<Player, int>("m_placeWaterRayMask");
         private static readonly AccessTools.FieldRef<Player, RaycastHit[]> RaycastHoverHitsRef = AccessTools.FieldRefAccess<Player, RaycastHit[]>("m_raycastHoverHits");
 
-        private static readonly MethodInfo s_eulerMethod = AccessTools.Method(typeof(Quaternion), nameof(Quaternion.Euler), new Type[] { typeof(float), typeof(float), typeof(float) });
         private static readonly MethodInfo s_getGhostRotationMethod = AccessTools.Method(typeof(Player_Patches), nameof(GetGhostRotation));
-        private static readonly FieldInfo s_placeRotationField = AccessTools.Field(typeof(Player), "m_placeRotation");
 
         private static Vector3 s_lockedLocalPos = Vector3.zero;
         private static Quaternion s_lockedLocalRot = Quaternion.identity;
         private static Ship s_lastShip = null;
-        private static String s_lastGhostPrefabName = "";
-        private static Int32 s_lastPlaceRot = -1;
+        private static string s_lastGhostPrefabName = "";
+        private static int s_lastPlaceRot = -1;
         /// <summary>
         /// Starts at -2 so the first snap index read, which can be -1, always counts as a change.
         /// </summary>
-        private static Int32 s_lastSnapIndex = -2;
-        private static Boolean s_hasLockedPosition = false;
+        private static int s_lastSnapIndex = -2;
+        private static bool s_hasLockedPosition = false;
         private static Piece s_hoveredTargetPiece = null;
 
         private struct GhostOriginalFlags
@@ -112,18 +110,12 @@ namespace ShipBuildingMod
                 return;
             }
 
-            ShipPiecesContainer container = targetContainer;
-            if (container == null)
-            {
-                return;
-            }
-
             // The stone is stored 0.1 units above the hit point in ship-local space, so it stays
             // on the deck as the ship moves.
             Vector3 shipLocalPos = targetShip.transform.InverseTransformPoint(hit.point + Vector3.up * 0.1f);
             Quaternion shipLocalRot = Quaternion.Inverse(targetShip.transform.rotation) * stone.transform.rotation;
 
-            container.RegisterPiece(netView, shipLocalPos, shipLocalRot);
+            targetContainer.RegisterPiece(netView, shipLocalPos, shipLocalRot);
 
             // The spawn point and in-water flag are set after registering, from the stone's
             // current world position.
@@ -199,7 +191,7 @@ namespace ShipBuildingMod
         [HarmonyTranspiler]
         private static IEnumerable<CodeInstruction> UpdatePlacementGhost_Transpiler(IEnumerable<CodeInstruction> instructions)
         {
-            System.Collections.Generic.List<CodeInstruction> instructionList = new System.Collections.Generic.List<CodeInstruction>(instructions);
+            List<CodeInstruction> instructionList = new List<CodeInstruction>(instructions);
             for (int i = 0; i < instructionList.Count; i++)
             {
                 if (instructionList[i].opcode == OpCodes.Ldfld && instructionList[i].operand is FieldInfo field && field.Name == "m_placeRotation")
@@ -291,8 +283,8 @@ namespace ShipBuildingMod
                     }
                 }
 
-                Transform transform = __instance.m_eye;
-                if (transform != null && Vector3.Distance(transform.position, hit.point) < maxDist)
+                Transform eye = __instance.m_eye;
+                if (eye != null && Vector3.Distance(eye.position, hit.point) < maxDist)
                 {
                     if (hit.collider.gameObject.layer == LayerMask.NameToLayer("Water"))
                     {
@@ -435,7 +427,7 @@ namespace ShipBuildingMod
                 ghost.SetActive(true);
             }
 
-            Int32 placeRot = PlaceRotationRef != null ? PlaceRotationRef(__instance) : 0;
+            int placeRot = PlaceRotationRef != null ? PlaceRotationRef(__instance) : 0;
             // Any player input, a rotation or snap change, or a new ship or ghost lets the ghost
             // follow the game's placement again.
             bool isMouseActive = ZInput.GetMouseDelta().sqrMagnitude > 0.0001f;

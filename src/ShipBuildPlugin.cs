@@ -87,7 +87,7 @@ namespace ShipBuildingMod
         [HarmonyPostfix]
         private static void Bed_Interact_Postfix(Bed __instance, Humanoid human, bool repeat, bool alt)
         {
-            if (human != (Humanoid)Player.m_localPlayer || repeat) return;
+            if (human != Player.m_localPlayer || repeat) return;
 
             PlayerProfile profile = Game.instance.GetPlayerProfile();
             // Acts only when this interaction has just made the bed the custom spawn; 0.1 m allows
@@ -282,8 +282,7 @@ namespace ShipBuildingMod
             // Clears before reading, so a trailer that is absent, or belongs to another world,
             // leaves no ship spawn behind instead of keeping the last one.
             ShipNavigationManager.ClearShipSpawnBed();
-            Type privateProfile = typeof(PlayerProfile);
-            byte[] raw = (byte[])AccessTools.Field(privateProfile, "m_playerData").GetValue(profile);
+            byte[] raw = (byte[])AccessTools.Field(typeof(PlayerProfile), "m_playerData").GetValue(profile);
             // Read is given the current world UID and returns null when no matching trailer
             // exists; spawn data from another world is dropped here.
             ShipSpawnData spawn = ShipSpawnData.Read(raw, world);
@@ -427,7 +426,7 @@ namespace ShipBuildingMod
         private static readonly AccessTools.FieldRef<Game, float> RespawnLoadDurationRef = AccessTools.FieldRefAccess<Game, float>("m_respawnLoadDuration");
         private static readonly AccessTools.FieldRef<Game, bool> RespawnAfterDeathRef = AccessTools.FieldRefAccess<Game, bool>("m_respawnAfterDeath");
         private static readonly AccessTools.FieldRef<Minimap, Minimap.PinData> SpawnPointPinRef = AccessTools.FieldRefAccess<Minimap, Minimap.PinData>("m_spawnPointPin");
-        private static readonly System.Reflection.MethodInfo s_pokeLocalZone = AccessTools.Method(typeof(ZoneSystem), "PokeLocalZone");
+        private static readonly MethodInfo s_pokeLocalZone = AccessTools.Method(typeof(ZoneSystem), "PokeLocalZone");
     }
 
     [HarmonyPatch(typeof(ZNetView), "ResetZDO")]
@@ -565,8 +564,8 @@ namespace ShipBuildingMod
     [HarmonyPatch(typeof(Ship))]
     public static class Ship_Players_Patches
     {
-        private static readonly AccessTools.FieldRef<Ship, System.Collections.Generic.List<Player>> ShipPlayersRef =
-            AccessTools.FieldRefAccess<Ship, System.Collections.Generic.List<Player>>("m_players");
+        private static readonly AccessTools.FieldRef<Ship, List<Player>> ShipPlayersRef =
+            AccessTools.FieldRefAccess<Ship, List<Player>>("m_players");
 
         /// <summary>
         /// The vanilla list of ships the local player is on, looked up once and not on every fixed
@@ -606,9 +605,8 @@ namespace ShipBuildingMod
                     players.Add(localPlayer);
                     // The player is also added to the static list of current ships, which the
                     // vanilla ship code reads for ships the local player is on.
-                    var currentShipsField = CurrentShips;
-                    if (currentShipsField != null && !currentShipsField.Contains(__instance))
-                        currentShipsField.Add(__instance);
+                    if (CurrentShips != null && !CurrentShips.Contains(__instance))
+                        CurrentShips.Add(__instance);
                 }
                 return;
             }

@@ -145,14 +145,13 @@ public static Vector3 ParseVector3(string s)
                 Dictionary<ZDOID, ZDO>? objectsByID = s_objectsByIDRef(ZDOMan.instance);
                 if (objectsByID != null)
                 {
-                    int stableShipHash = ShipBuildPlugin.HashShipUUID;
                     // Linear scan over every known ZDO; it runs whenever the earlier steps fail.
                     foreach (KeyValuePair<ZDOID, ZDO> entry in objectsByID)
                     {
                         ZDO zdo = entry.Value;
                         if (zdo == null) continue;
 
-                        string uuid = zdo.GetString(stableShipHash, "");
+                        string uuid = zdo.GetString(ShipBuildPlugin.HashShipUUID, "");
                         if (uuid == CurrentSpawnShipUUID)
                         {
                             Vector3 shipPos = zdo.GetPosition();

@@ -50,10 +50,10 @@ namespace ShipBuildingMod
 
         public List<ZNetView> AttachedPieces => m_attachedPieces;
 
-        private static readonly System.Reflection.MethodInfo s_createObject = AccessTools.Method(typeof(ZNetScene), "CreateObject", new System.Type[] { typeof(ZDO) });
-        private static readonly System.Reflection.MethodInfo s_loadContainer = AccessTools.Method(typeof(Container), "Load");
-        private static readonly System.Reflection.MethodInfo s_destroyContainer = AccessTools.Method(typeof(Container), "OnDestroyed");
-        private static readonly System.Reflection.MethodInfo s_destroyPiece = AccessTools.Method(typeof(WearNTear), "Destroy");
+        private static readonly MethodInfo s_createObject = AccessTools.Method(typeof(ZNetScene), "CreateObject", new Type[] { typeof(ZDO) });
+        private static readonly MethodInfo s_loadContainer = AccessTools.Method(typeof(Container), "Load");
+        private static readonly MethodInfo s_destroyContainer = AccessTools.Method(typeof(Container), "OnDestroyed");
+        private static readonly MethodInfo s_destroyPiece = AccessTools.Method(typeof(WearNTear), "Destroy");
 
         /// <summary>
         /// Disables itself when there is no ZNetView or ZDO, so no per-frame work runs on a

@@ -80,7 +80,7 @@ namespace ShipBuildingMod
                 if (!string.IsNullOrEmpty(parentUUID))
                 {
                     Ship ship;
-                    if (ShipRegistry.ShipsByUUID.TryGetValue(parentUUID, out ship) && (bool)(UnityEngine.Object)ship)
+                    if (ShipRegistry.ShipsByUUID.TryGetValue(parentUUID, out ship) && ship)
                     {
                         PieceAttachmentQueue.AttachToShip(ship, view);
                     }

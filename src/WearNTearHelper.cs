@@ -266,7 +266,7 @@ namespace ShipBuildingMod
                 if (w == null || !w.enabled || !w.m_supports) continue;
 
                 float oSupport = GetSupport(w);
-                GetMaterialProperties(w.m_materialType, out float oMax, out float oMin, out float _hl, out float _vl);
+                GetMaterialProperties(w.m_materialType, out float oMax, out float oMin, out float _, out float _);
                 // Neighbours already below their own minimum pass nothing on, which keeps a
                 // collapsing chain from holding itself up.
                 if (oSupport < oMin) continue;

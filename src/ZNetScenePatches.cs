@@ -282,14 +282,14 @@ namespace ShipBuildingMod
                 ExitDistance = s_entry.m_exitDistance,
                 TargetShip = target.GetString(ShipBuildPlugin.HashShipParent, "")
             };
-            Ship SourceShip = localPortal.GetComponentInParent<Ship>();
-            if (SourceShip != null)
+            Ship sourceShip = localPortal.GetComponentInParent<Ship>();
+            if (sourceShip != null)
             {
                 __state.SourceShip = localZDO.GetString(ShipBuildPlugin.HashShipParent, "");
                 // The player's pose is stored relative to the source ship so that the entry hold
                 // follows the ship as it moves.
-                __state.SourceLocalPos = SourceShip.transform.InverseTransformPoint(__instance.transform.position);
-                __state.SourceLocalRot = Quaternion.Inverse(SourceShip.transform.rotation) * __instance.transform.rotation;
+                __state.SourceLocalPos = sourceShip.transform.InverseTransformPoint(__instance.transform.position);
+                __state.SourceLocalRot = Quaternion.Inverse(sourceShip.transform.rotation) * __instance.transform.rotation;
             }
 
             Vector3 poseTargetPos;
