@@ -10,7 +10,7 @@ namespace ShipBuildingMod
     public static class PieceAttachmentQueue
     {
         // shipUUID -> list of piece ZNetViews waiting for this ship to spawn
-        private static readonly Dictionary<string, List<ZNetView>> m_queue =
+        private static readonly Dictionary<string, List<ZNetView>> s_queue =
             new Dictionary<string, List<ZNetView>>();
 
         /// <summary>Queue a piece ZNetView for deferred ship attachment.</summary>
@@ -19,13 +19,13 @@ namespace ShipBuildingMod
             // Null or empty UUIDs and destroyed views are ignored, so nothing is frozen without a
             // queue entry.
             if (string.IsNullOrEmpty(shipUUID) || piece == null) return;
-            if (!m_queue.ContainsKey(shipUUID))
-                m_queue[shipUUID] = new List<ZNetView>();
+            if (!s_queue.ContainsKey(shipUUID))
+                s_queue[shipUUID] = new List<ZNetView>();
             // The same view can be enqueued again by a later Start; the list keeps it once, but
             // freezing below still runs each time.
-            if (!m_queue[shipUUID].Contains(piece))
+            if (!s_queue[shipUUID].Contains(piece))
             {
-                m_queue[shipUUID].Add(piece);
+                s_queue[shipUUID].Add(piece);
             }
             // Ensure it doesn't float/move before it is parented to the ship
             ShipAttachmentPhysics.Freeze(piece.gameObject);
@@ -43,14 +43,14 @@ namespace ShipBuildingMod
         {
             if (string.IsNullOrEmpty(shipUUID)) return false;
             List<ZNetView> pending;
-            return m_queue.TryGetValue(shipUUID, out pending) && pending.Count > 0;
+            return s_queue.TryGetValue(shipUUID, out pending) && pending.Count > 0;
         }
 
         /// <summary>Clears queued pieces for a UUID.</summary>
         public static void ClearQueueForShip(string shipUUID)
         {
             if (string.IsNullOrEmpty(shipUUID)) return;
-            m_queue.Remove(shipUUID);
+            s_queue.Remove(shipUUID);
         }
 
 
@@ -61,7 +61,7 @@ namespace ShipBuildingMod
             // objects that are destroyed but not yet null.
             if (string.IsNullOrEmpty(shipUUID) || !ship) return;
             List<ZNetView> pending;
-            if (m_queue.TryGetValue(shipUUID, out pending))
+            if (s_queue.TryGetValue(shipUUID, out pending))
             {
                 // Walks backwards; entries are only read, so the order does not change what gets
                 // attached.
@@ -82,7 +82,7 @@ namespace ShipBuildingMod
                 }
                 // The whole entry is removed after the pass, so pieces that were skipped must be
                 // queued again by some other path.
-                m_queue.Remove(shipUUID);
+                s_queue.Remove(shipUUID);
             }
         }
 

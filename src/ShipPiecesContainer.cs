@@ -61,8 +61,8 @@ namespace ShipBuildingMod
         /// </summary>
         private void Awake()
         {
-            ZNetView zWatch = GetComponent<ZNetView>();
-            if (zWatch == null || zWatch.GetZDO() == null)
+            ZNetView shipView = GetComponent<ZNetView>();
+            if (shipView == null || shipView.GetZDO() == null)
             {
                 enabled = false;
                 return;
@@ -140,8 +140,8 @@ namespace ShipBuildingMod
         /// </summary>
         private void Start()
         {
-            ZNetView zWatch = GetComponent<ZNetView>();
-            if (zWatch == null || zWatch.GetZDO() == null)
+            ZNetView shipView = GetComponent<ZNetView>();
+            if (shipView == null || shipView.GetZDO() == null)
             {
                 enabled = false;
                 return;
@@ -169,14 +169,14 @@ namespace ShipBuildingMod
         /// </summary>
         public void InitUUID()
         {
-            ZNetView zWatch = GetComponent<ZNetView>();
-            if (zWatch && zWatch.GetZDO() != null)
+            ZNetView shipView = GetComponent<ZNetView>();
+            if (shipView && shipView.GetZDO() != null)
             {
-                ShipZDOID = zWatch.GetZDO().m_uid;
-                string stored = zWatch.GetZDO().GetString(ShipBuildPlugin.HashShipUUID, "");
+                ShipZDOID = shipView.GetZDO().m_uid;
+                string stored = shipView.GetZDO().GetString(ShipBuildPlugin.HashShipUUID, "");
                 if (string.IsNullOrEmpty(ShipUUID) || (!string.IsNullOrEmpty(stored) && stored != ShipUUID))
                 {
-                    ShipUUID = ShipRegistry.GetOrCreateShipUUID(zWatch.GetZDO());
+                    ShipUUID = ShipRegistry.GetOrCreateShipUUID(shipView.GetZDO());
                 }
                 ShipRegistry.RegisterShip(ShipUUID, ShipComponent);
             }
@@ -205,8 +205,8 @@ namespace ShipBuildingMod
                 return;
             }
 
-            ZNetView zWatch = GetComponent<ZNetView>();
-            bool isServerDestroyed = zWatch != null && zWatch.IsValid() && zWatch.IsOwner() && zWatch.GetZDO().GetFloat(ZDOVars.s_health, 100f) <= 0f;
+            ZNetView shipView = GetComponent<ZNetView>();
+            bool isServerDestroyed = shipView != null && shipView.IsValid() && shipView.IsOwner() && shipView.GetZDO().GetFloat(ZDOVars.s_health, 100f) <= 0f;
             if (isServerDestroyed)
             {
                 DestroyAllAttachedPieces();
@@ -861,8 +861,8 @@ namespace ShipBuildingMod
         private void FixedUpdate()
         {
             if (ShipComponent == null) return;
-            ZNetView zWatch = GetComponent<ZNetView>();
-            if (zWatch == null || zWatch.GetZDO() == null) return;
+            ZNetView shipView = GetComponent<ZNetView>();
+            if (shipView == null || shipView.GetZDO() == null) return;
             InitUUID();
 
             // for platform recovery
@@ -961,8 +961,8 @@ namespace ShipBuildingMod
 
             if (allIds.Count == 0) return;
 
-            ZNetView zWatch = GetComponent<ZNetView>();
-            if (zWatch == null || !zWatch.IsValid()) return;
+            ZNetView shipView = GetComponent<ZNetView>();
+            if (shipView == null || !shipView.IsValid()) return;
 
             Quaternion shipRotation = transform.rotation;
             Vector3 shipPosition = transform.position;
