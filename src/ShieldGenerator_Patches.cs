@@ -28,7 +28,7 @@ namespace ShipBuildingMod
 
             Vector3 currentPos = __instance.m_shieldDome.transform.position;
 
-            // 🌟 Conservative Optimization: Broadcast change IDs only when movement exceeds 2cm threshold
+            // Change IDs are broadcast only when the dome has moved more than 2 cm.
             if (!s_lastSentPositions.TryGetValue(__instance, out Vector3 lastSent) || (currentPos - lastSent).sqrMagnitude > 0.0004f)
             {
                 s_lastSentPositions[__instance] = currentPos;

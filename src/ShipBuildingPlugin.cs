@@ -6,7 +6,6 @@ using System.Reflection;
 
 namespace ShipBuildingMod
 {
-    // --- BEPINEX PLUGIN ENTRY POINT ---
     [BepInPlugin(ModGUID, ModName, ModVersion)]
     [BepInDependency("bruce.valheim.comfymods.gizmo", BepInDependency.DependencyFlags.SoftDependency)]
     public class ShipBuildPlugin : BaseUnityPlugin
@@ -38,7 +37,7 @@ namespace ShipBuildingMod
         public const string KeySpawnBedZDOID = "ShipBuild_SpawnBedZDOID";
         public const string KeySpawnWorld = "ShipBuild_SpawnWorld";
 
-        // 🌟 Dedicated Server Environment Detection
+        // A dedicated server runs without a graphics device.
         public static bool IsDedicatedServer => SystemInfo.graphicsDeviceType == UnityEngine.Rendering.GraphicsDeviceType.Null;
 
         private Harmony? m_harmony;
@@ -69,7 +68,6 @@ namespace ShipBuildingMod
     }
 
 
-    // --- SOFT COMPATIBILITY PATCH FOR COMFYGIZMO ---
     public static class ComfyGizmoCompat
     {
         /// <summary>
